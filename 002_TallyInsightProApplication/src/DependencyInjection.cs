@@ -1,0 +1,24 @@
+using System.Reflection;
+using FluentValidation;
+using Microsoft.Extensions.DependencyInjection;
+using MediatR;
+
+namespace TallyInsightPro.Application;
+
+public static class DependencyInjection
+{
+    public static IServiceCollection AddApplication(this IServiceCollection services)
+    {
+        var assembly = typeof(DependencyInjection).Assembly;
+
+        // Handlers are found by scanning this assembly, so a handler in another assembly is never
+        // registered here.
+        services.AddMediatR(cfg => cfg.RegisterServicesFromAssembly(assembly));
+
+        // Registers every AbstractValidator<T> in the Application assembly.
+        services.AddValidatorsFromAssembly(assembly);
+
+        // Returns the same collection so registration calls can be chained.
+        return services;
+    }
+}

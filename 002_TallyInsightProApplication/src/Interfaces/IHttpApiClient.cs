@@ -1,0 +1,21 @@
+using TallyInsightPro.Domain.Entities;
+
+namespace TallyInsightPro.Application.Interfaces;
+
+/// <summary>
+/// On failure the identity fields may be null; FailureReason holds the cause.
+/// </summary>
+public sealed record AuthResult(
+    bool Succeeded,
+    int? UserId,
+    string? Username,
+    string? RoleName,
+    bool RequiresTwoFactor,
+    bool RequiresPasswordChange,
+    bool IsLockedOut,
+    string? FailureReason);
+
+/// <summary>
+/// Secret and ProvisioningUri belong to one setup and are shown together.
+/// </summary>
+public sealed record TwoFactorSetup(string Secret, string ProvisioningUri);

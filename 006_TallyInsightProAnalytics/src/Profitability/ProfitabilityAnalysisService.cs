@@ -1,0 +1,97 @@
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using TallyInsightPro.Application.Interfaces;
+using TallyInsightPro.Domain.Entities;
+using TallyInsightPro.Domain.Enums;
+
+namespace TallyInsightPro.Analytics.Profitability;
+
+public sealed class ProfitabilityAnalysisService
+{
+    private readonly IUnitOfWork _unitOfWork;
+
+    public ProfitabilityAnalysisService(IUnitOfWork unitOfWork) => _unitOfWork = unitOfWork;
+
+    /// <summary>Computes basic Sales/COGS/Income/Expense using voucher-type sums and entry-based nature categorization.</summary>
+    public async Task<ProfitabilityResult> GetProfitabilityAsync(
+        int                      companyId,
+        DateOnly                 from,
+        DateOnly                 to,
+        CancellationToken        ct = default)
+    {
+        var vouchers = _unitOfWork.Repository<Voucher>().Query(noTracking: true)
+            .Where(v => v.CompanyId == companyId && v.VoucherDate >= from && v.VoucherDate <= to);
+
+        // Matches on voucher-type name with wildcards; a type whose name holds both words is
+        // summed into both sales and purchases.
+        async Task<decimal> VType(string pattern) =>
+            await vouchers.Where(v => EF.Functions.Like(v.VoucherType.Name, pattern))
+                          .SumAsync(v => v.TotalAmount, ct);
+
+        // Sums entry amounts without regard to the debit flag, so debits and credits of the nature
+        // add together.
+        async Task<decimal> ByNature(TallyInsightPro.Domain.Enums.AccountNature nature)
+        {
+            return await _unitOfWork.Repository<VoucherEntry>().Query(noTracking: true)
+                .Where(e => e.LedgerId != null
+                         && e.Voucher.CompanyId == companyId
+                         && e.Voucher.VoucherDate >= from
+                         && e.Voucher.VoucherDate <= to
+                         && e.Ledger.Group.Nature == nature)
+                .SumAsync(e => e.Amount, ct);
+        }
+
+        var sales   = await VType("%sales%");
+        var cogs    = await VType("%purchase%");
+        var income  = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Income);
+        var expense = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Expense);
+
+        var gross = sales - cogs;
+        // Example: sales 1000, purchases 600, income 50, expense 200 gives gross 400 and net 250.
+        var net   = gross + income - expense;
+
+        return new ProfitabilityResult(sales, cogs, income, expense, gross, net);
+    }
+
+    /// <summary>Bucketed ageing AR/AP based on debit/credit sign of voucher entries, group by ledger.</summary>
+    public async Task<IReadOnlyList<AgeingRow>> GetOutstandingAgeingAsync(
+        int                companyId,
+        CancellationToken  ct = default)
+    {
+        var today = DateOnly.FromDateTime(DateTime.Today);
+
+        // Unlike profitability, no date filter applies: all entries up to any date are aged.
+        var rows = await _unitOfWork.Repository<VoucherEntry>().Query(noTracking: true)
+            .Where(e => e.LedgerId != null
+                     && e.Voucher.CompanyId == companyId
+                     && (e.Ledger.Group.Nature == TallyInsightPro.Domain.Enums.AccountNature.Asset
+                         || e.Ledger.Group.Nature == TallyInsightPro.Domain.Enums.AccountNature.Liability))
+            .Select(e => new { e.Ledger.Name, e.Voucher.VoucherDate, e.Amount, e.IsDebit })
+            .ToListAsync(ct);
+
+        var grouped = rows
+            .GroupBy(e => e.Name)
+            .Select(g =>
+            {
+                decimal b0 = 0, b1 = 0, b2 = 0, b3 = 0;
+                foreach (var e in g)
+                {
+                    // Age in whole days from today's local date; a voucher dated in the future
+                    // gives a negative count and falls in the 0-30 bucket.
+                    var days = today.DayNumber - e.VoucherDate.DayNumber;
+                    // Debits count positive and credits negative, so receivables come out positive
+                    // and payables negative in every bucket.
+                    var signed = e.IsDebit ? e.Amount : -e.Amount;
+                    if (days <= 30)      b0 += signed;
+                    else if (days <= 60) b1 += signed;
+                    else if (days <= 90) b2 += signed;
+                    else                 b3 += signed;
+                }
+                return new AgeingRow(g.Key, b0, b1, b2, b3);
+            })
+            .Where(r => r.Bucket0To30 + r.Bucket31To60 + r.Bucket61To90 + r.Bucket90Plus != 0)
+            .ToList();
+
+        return grouped;
+    }
+}
