@@ -2,6 +2,8 @@ using System.Reflection;
 using FluentValidation;
 using Microsoft.Extensions.DependencyInjection;
 using MediatR;
+using TallyInsightPro.Application.Interfaces;
+using TallyInsightPro.Application.Services;
 
 namespace TallyInsightPro.Application;
 
@@ -17,6 +19,13 @@ public static class DependencyInjection
 
         // Registers every AbstractValidator<T> in the Application assembly.
         services.AddValidatorsFromAssembly(assembly);
+
+        // One session for the whole desktop app, so every screen sees the same signed-in user.
+        services.AddSingleton<ICurrentUserContext, SessionManager>();
+        services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<IPermissionResolver, PermissionResolver>();
+        services.AddScoped<IAuditLogService, AuditLogService>();
+        services.AddScoped<IGstService, GstService>();
 
         // Returns the same collection so registration calls can be chained.
         return services;

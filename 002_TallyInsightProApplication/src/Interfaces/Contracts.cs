@@ -133,15 +133,6 @@ public interface ICurrentUserContext
 // Permissions & RBAC
 // ============================================================
 
-public interface IPermissionResolver
-{
-    /// <summary>
-    /// Returns a set, so a permission granted by more than one source appears only once.
-    /// </summary>
-    Task<IReadOnlySet<string>> GetEffectivePermissionsAsync(int userId, CancellationToken ct = default);
-    Task<bool> HasPermissionAsync(int userId, string permissionCode, CancellationToken ct = default);
-}
-
 // ============================================================
 // Audit
 // ============================================================

@@ -1,6 +1,5 @@
 namespace TallyInsightPro.Application.Interfaces;
 
-public enum InsightSeverity { Info, Warning, Critical }
 /// <summary>
 /// A differential backup depends on an earlier full backup, so restoring one needs that full backup
 /// as well.

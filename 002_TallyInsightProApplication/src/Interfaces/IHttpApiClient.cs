@@ -13,9 +13,5 @@ public sealed record AuthResult(
     bool RequiresTwoFactor,
     bool RequiresPasswordChange,
     bool IsLockedOut,
-    string? FailureReason);
+    string? FailureReason = null);
 
-/// <summary>
-/// Secret and ProvisioningUri belong to one setup and are shown together.
-/// </summary>
-public sealed record TwoFactorSetup(string Secret, string ProvisioningUri);

@@ -44,7 +44,7 @@ public sealed class AuthService : IAuthService
     public async Task<AuthResult> LoginAsync(string username, string password, CancellationToken ct = default)
     {
         var user = await _unitOfWork.Repository<User>()
-            .Query()
+            .Query(asNoTracking: false)
             .Include(u => u.Role)
             .FirstOrDefaultAsync(u => u.Username == username, ct);
 
@@ -90,7 +90,7 @@ public sealed class AuthService : IAuthService
         if (user.TwoFactorEnabled)
         {
             return new AuthResult(
-                Success: true,
+                Succeeded: true,
                 UserId: user.UserId,
                 Username: user.Username,
                 RoleName: roleName,
@@ -106,7 +106,7 @@ public sealed class AuthService : IAuthService
         if (user.MustChangePassword)
         {
             return new AuthResult(
-                Success: true,
+                Succeeded: true,
                 UserId: user.UserId,
                 Username: user.Username,
                 RoleName: roleName,
@@ -134,7 +134,7 @@ public sealed class AuthService : IAuthService
         string username, string currentPassword, string newPassword, CancellationToken ct = default)
     {
         var user = await _unitOfWork.Repository<User>()
-            .Query()
+            .Query(asNoTracking: false)
             .Include(u => u.Role)
             .FirstOrDefaultAsync(u => u.Username == username, ct);
 
@@ -179,7 +179,7 @@ public sealed class AuthService : IAuthService
     public async Task<AuthResult> CompleteTwoFactorLoginAsync(string username, string totpCode, CancellationToken ct = default)
     {
         var user = await _unitOfWork.Repository<User>()
-            .Query()
+            .Query(asNoTracking: false)
             .Include(u => u.Role)
             .FirstOrDefaultAsync(u => u.Username == username, ct);
 
@@ -231,7 +231,7 @@ public sealed class AuthService : IAuthService
     public async Task<TwoFactorSetup> BeginEnableTwoFactorAsync(int userId, CancellationToken ct = default)
     {
         var user = await _unitOfWork.Repository<User>()
-            .Query()
+            .Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == userId, ct)
             ?? throw new InvalidOperationException($"User {userId} not found.");
 
@@ -247,7 +247,7 @@ public sealed class AuthService : IAuthService
     public async Task<bool> ConfirmEnableTwoFactorAsync(int userId, string code, CancellationToken ct = default)
     {
         var user = await _unitOfWork.Repository<User>()
-            .Query()
+            .Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == userId, ct);
 
         if (user?.TotpSecret is null)
@@ -277,7 +277,7 @@ public sealed class AuthService : IAuthService
     public async Task DisableTwoFactorAsync(int userId, CancellationToken ct = default)
     {
         var user = await _unitOfWork.Repository<User>()
-            .Query()
+            .Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == userId, ct);
 
         if (user is null)
@@ -306,7 +306,7 @@ public sealed class AuthService : IAuthService
     public async Task ChangePasswordAsync(int userId, string currentPassword, string newPassword, CancellationToken ct = default)
     {
         var user = await _unitOfWork.Repository<User>()
-            .Query()
+            .Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == userId, ct)
             ?? throw new InvalidOperationException($"User {userId} not found.");
 

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Domain.Entities;
-using TallyInsightPro.Utilities;
 
 namespace TallyInsightPro.Application.Services;
 

@@ -1,0 +1,62 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using TallyInsightPro.Application;
+using TallyInsightPro.Infrastructure;
+using TallyInsightPro.Infrastructure.Persistence;
+
+namespace TallyInsightPro.Tests;
+
+/// <summary>
+/// The services as App.BuildHost registers them, on a fresh MariaDB database migrated for this
+/// test alone and dropped afterwards. TIP_TEST_MYSQL names the server (without a database).
+/// </summary>
+public sealed class TestHost : IAsyncDisposable
+{
+    public static string ServerConnectionString { get; } =
+        Environment.GetEnvironmentVariable("TIP_TEST_MYSQL") ?? "Server=localhost;User ID=tip;Password=tip";
+
+    public string ConnectionString { get; }
+    public ServiceProvider Provider { get; }
+    public IServiceScope Scope { get; }
+
+    private TestHost(string connectionString, ServiceProvider provider)
+    {
+        ConnectionString = connectionString;
+        Provider = provider;
+        Scope = provider.CreateScope();
+    }
+
+    public static async Task<TestHost> CreateAsync(Action<IServiceCollection>? configure = null)
+    {
+        var connectionString = $"{ServerConnectionString};Database=tip_{Guid.NewGuid():N}";
+        var services = new ServiceCollection();
+        services.AddApplication();
+        services.AddInfrastructure(connectionString);
+        configure?.Invoke(services);
+        var host = new TestHost(connectionString, services.BuildServiceProvider());
+        await host.Get<AppDbContext>().Database.MigrateAsync();
+        return host;
+    }
+
+    public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>A context of its own, so reads see what was saved rather than what is tracked.</summary>
+    public AppDbContext NewContext() => Provider.CreateScope().ServiceProvider.GetRequiredService<AppDbContext>();
+
+    public async Task SeedAsync(params object[] entities)
+    {
+        await using var db = NewContext();
+        db.AddRange(entities);
+        await db.SaveChangesAsync();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await using (var db = NewContext())
+        {
+            await db.Database.EnsureDeletedAsync();
+        }
+        Scope.Dispose();
+        await Provider.DisposeAsync();
+    }
+}
