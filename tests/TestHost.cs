@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using TallyInsightPro.Application;
 using TallyInsightPro.Infrastructure;
 using TallyInsightPro.Infrastructure.Persistence;
@@ -16,24 +17,27 @@ public sealed class TestHost : IAsyncDisposable
         Environment.GetEnvironmentVariable("TIP_TEST_MYSQL") ?? "Server=localhost;User ID=tip;Password=tip";
 
     public string ConnectionString { get; }
-    public ServiceProvider Provider { get; }
+    /// <summary>Built but not started; a test that needs the hosted services starts it.</summary>
+    public IHost Host { get; }
+    public IServiceProvider Provider => Host.Services;
     public IServiceScope Scope { get; }
 
-    private TestHost(string connectionString, ServiceProvider provider)
+    private TestHost(string connectionString, IHost host)
     {
         ConnectionString = connectionString;
-        Provider = provider;
-        Scope = provider.CreateScope();
+        Host = host;
+        Scope = host.Services.CreateScope();
     }
 
     public static async Task<TestHost> CreateAsync(Action<IServiceCollection>? configure = null)
     {
         var connectionString = $"{ServerConnectionString};Database=tip_{Guid.NewGuid():N}";
-        var services = new ServiceCollection();
-        services.AddApplication();
-        services.AddInfrastructure(connectionString);
-        configure?.Invoke(services);
-        var host = new TestHost(connectionString, services.BuildServiceProvider());
+        var host = new TestHost(connectionString, new HostBuilder().ConfigureServices(services =>
+        {
+            services.AddApplication();
+            services.AddInfrastructure(connectionString);
+            configure?.Invoke(services);
+        }).Build());
         await host.Get<AppDbContext>().Database.MigrateAsync();
         return host;
     }
@@ -57,6 +61,6 @@ public sealed class TestHost : IAsyncDisposable
             await db.Database.EnsureDeletedAsync();
         }
         Scope.Dispose();
-        await Provider.DisposeAsync();
+        Host.Dispose();
     }
 }

@@ -61,8 +61,10 @@ public sealed class VoucherSyncStep
         // Incremental sync: key existing rows by their stable Tally GUID and compare AlterID,
         // which Tally guarantees increments on any change to that record.
         IRepository<Voucher> repo = _unitOfWork.Repository<Voucher>();
-        // Tracked query, because matched vouchers are edited in place and saved at the end.
+        // Tracked query, because matched vouchers are edited in place and saved at the end; their
+        // entries are loaded so a changed voucher's old lines can be removed.
         Dictionary<string, Voucher> existingByGuid = await repo.Query(asNoTracking: false)
+            .Include(v => v.Entries)
             .Where(v => v.CompanyId == companyId)
             .ToDictionaryAsync(v => v.TallyGuid, StringComparer.OrdinalIgnoreCase, ct);
 
