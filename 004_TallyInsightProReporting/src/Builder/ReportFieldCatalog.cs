@@ -65,6 +65,30 @@ public static class ReportFieldCatalog
         "StockItems", "StockGroups", "Godowns", "CostCentres"
     };
 
+    // Tables whose join clause goes through another joined table.
+    private static readonly Dictionary<string, string> JoinPrerequisiteByTable = new()
+    {
+        ["VoucherTypes"] = "Vouchers",
+        ["Companies"] = "Vouchers",
+        ["Groups"] = "Ledgers",
+        ["StockGroups"] = "StockItems"
+    };
+
+    /// <summary>
+    /// The tables to join, in JoinOrder: the referenced ones plus those their join clauses go
+    /// through. The fact table is never joined.
+    /// </summary>
+    public static IReadOnlyList<string> OrderTablesForJoin(IEnumerable<string> referencedTables)
+    {
+        var needed = referencedTables.Where(t => t != FactTable).ToHashSet();
+        foreach (var (table, prerequisite) in JoinPrerequisiteByTable)
+        {
+            if (needed.Contains(table)) needed.Add(prerequisite);
+        }
+
+        return JoinOrder.Where(needed.Contains).ToList();
+    }
+
     /// <summary>
     /// Unknown table returns false rather than throwing.
     /// </summary>

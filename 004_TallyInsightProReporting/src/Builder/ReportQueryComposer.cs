@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using TallyInsightPro.Application.Interfaces;
 
 namespace TallyInsightPro.Reporting.Builder;
@@ -157,8 +158,8 @@ public sealed class ReportQueryComposer
         if (filter.Operator == FilterOperator.Between)
         {
             // A null value is sent as DBNull so the parameter carries SQL NULL.
-            parameters.Add(($"{paramName}a", filter.Value ?? DBNull.Value));
-            parameters.Add(($"{paramName}b", filter.SecondValue ?? DBNull.Value));
+            parameters.Add(($"{paramName}a", Unwrap(filter.Value) ?? DBNull.Value));
+            parameters.Add(($"{paramName}b", Unwrap(filter.SecondValue) ?? DBNull.Value));
             return $"{qualified} BETWEEN {paramName}a AND {paramName}b";
         }
 
@@ -169,7 +170,7 @@ public sealed class ReportQueryComposer
             return $"{qualified} LIKE {paramName}";
         }
 
-        parameters.Add((paramName, filter.Value ?? DBNull.Value));
+        parameters.Add((paramName, Unwrap(filter.Value) ?? DBNull.Value));
         // Any operator without a mapping falls back to "=".
         string op = filter.Operator switch
         {
@@ -183,6 +184,18 @@ public sealed class ReportQueryComposer
         };
         return $"{qualified} {op} {paramName}";
     }
+
+    /// <summary>
+    /// A definition read back from JSON holds its filter values as JsonElement; the database gets the
+    /// string, number or boolean inside.
+    /// </summary>
+    private static object? Unwrap(object? value) => value is not JsonElement json ? value : json.ValueKind switch
+    {
+        JsonValueKind.String => json.GetString(),
+        JsonValueKind.Number => json.GetDecimal(),
+        JsonValueKind.True or JsonValueKind.False => json.GetBoolean(),
+        _ => null
+    };
 
     /// <summary>
     /// Executes the generated SQL and returns column names plus rows. Calculated fields are
