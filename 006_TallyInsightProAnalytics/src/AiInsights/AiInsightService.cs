@@ -62,10 +62,10 @@ public sealed class AiInsightService : IAiInsightService
 
         var t = top[0];
         insights.Add(new AiInsight(
-            Title: "Top Selling Products",
-            Summary: $"{t.ProductName} is your top seller",
-            Detail: $"{t.ProductName} generated {t.TotalAmount:N0} in sales over the last 30 days ({t.TotalQuantity:N0} units).",
-            DrillDownPayload: System.Text.Json.JsonSerializer.Serialize(new { productName = t.ProductName, from, to = today }),
+            Category: "Top Selling Products",
+            Title: $"{t.ProductName} is your top seller",
+            Explanation: $"{t.ProductName} generated {t.TotalAmount:N0} in sales over the last 30 days ({t.TotalQuantity:N0} units).",
+            DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { StockItemName = t.ProductName, From = from, To = today }),
             Severity: InsightSeverity.Info));
     }
 
@@ -91,10 +91,10 @@ public sealed class AiInsightService : IAiInsightService
         if (changePercent <= -DecliningSalesThresholdPercent)
         {
             insights.Add(new AiInsight(
-                Title: "Declining Sales",
-                Summary: $"Sales dropped compared to the previous month",
-                Detail: $"Sales are down {Math.Abs(changePercent):N1}% over the last 30 days ({currentTotal:N0}) versus the prior 30 days ({priorTotal:N0}).",
-                DrillDownPayload: System.Text.Json.JsonSerializer.Serialize(new { from = today.AddDays(-30), to = today }),
+                Category: "Declining Sales",
+                Title: $"Sales dropped compared to the previous month",
+                Explanation: $"Sales are down {Math.Abs(changePercent):N1}% over the last 30 days ({currentTotal:N0}) versus the prior 30 days ({priorTotal:N0}).",
+                DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { From = today.AddDays(-30), To = today }),
                 Severity: InsightSeverity.Warning));
         }
     }
@@ -112,10 +112,10 @@ public sealed class AiInsightService : IAiInsightService
         foreach (var row in overdue)
         {
             insights.Add(new AiInsight(
-                Title: "High Outstanding Customers",
-                Summary: $"{row.LedgerName} has dues older than {HighOutstandingAgeDays} days",
-                Detail: $"{row.LedgerName} has {row.Bucket90Plus:N0} outstanding for more than {HighOutstandingAgeDays} days.",
-                DrillDownPayload: System.Text.Json.JsonSerializer.Serialize(new { ledgerName = row.LedgerName }),
+                Category: "High Outstanding Customers",
+                Title: $"{row.LedgerName} has dues older than {HighOutstandingAgeDays} days",
+                Explanation: $"{row.LedgerName} has {row.Bucket90Plus:N0} outstanding for more than {HighOutstandingAgeDays} days.",
+                DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { ledgerName = row.LedgerName }),
                 Severity: InsightSeverity.Critical));
         }
     }
@@ -128,10 +128,10 @@ public sealed class AiInsightService : IAiInsightService
 
         // Dead stock is summarised as one insight with a count rather than one insight per item.
         insights.Add(new AiInsight(
-            Title: "Dead Stock Alerts",
-            Summary: $"{deadStock.Count} item(s) with no movement in {DeadStockWindowDays}+ days",
-            Detail: $"{deadStock.Count} stock item(s) have had zero movement for at least {DeadStockWindowDays} days. Review for write-off or clearance pricing.",
-            DrillDownPayload: System.Text.Json.JsonSerializer.Serialize(new { ageDays = DeadStockWindowDays }),
+            Category: "Dead Stock Alerts",
+            Title: $"{deadStock.Count} item(s) with no movement in {DeadStockWindowDays}+ days",
+            Explanation: $"{deadStock.Count} stock item(s) have had zero movement for at least {DeadStockWindowDays} days. Review for write-off or clearance pricing.",
+            DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { ageDays = DeadStockWindowDays }),
             Severity: InsightSeverity.Warning));
     }
 
@@ -151,10 +151,10 @@ public sealed class AiInsightService : IAiInsightService
         var changePercent = (current.NetProfit - prior.NetProfit) / Math.Abs(prior.NetProfit) * 100m;
         var trend = changePercent >= 0 ? "up" : "down";
         insights.Add(new AiInsight(
-            Title: "Profitability Trends",
-            Summary: $"Net profit is {trend} {Math.Abs(changePercent):N1}% month-over-month",
-            Detail: $"Net profit for the last 30 days is {current.NetProfit:N0}, versus {prior.NetProfit:N0} for the prior 30 days.",
-            DrillDownPayload: System.Text.Json.JsonSerializer.Serialize(new { from = today.AddDays(-30), to = today }),
+            Category: "Profitability Trends",
+            Title: $"Net profit is {trend} {Math.Abs(changePercent):N1}% month-over-month",
+            Explanation: $"Net profit for the last 30 days is {current.NetProfit:N0}, versus {prior.NetProfit:N0} for the prior 30 days.",
+            DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { From = today.AddDays(-30), To = today }),
             Severity: changePercent < 0 ? InsightSeverity.Warning : InsightSeverity.Info));
     }
 }

@@ -19,7 +19,7 @@ public sealed class ProfitabilityAnalysisService
         DateOnly                 to,
         CancellationToken        ct = default)
     {
-        var vouchers = _unitOfWork.Repository<Voucher>().Query(noTracking: true)
+        var vouchers = _unitOfWork.Repository<Voucher>().Query(asNoTracking: true)
             .Where(v => v.CompanyId == companyId && v.VoucherDate >= from && v.VoucherDate <= to);
 
         // Matches on voucher-type name with wildcards; a type whose name holds both words is
@@ -32,7 +32,7 @@ public sealed class ProfitabilityAnalysisService
         // add together.
         async Task<decimal> ByNature(TallyInsightPro.Domain.Enums.AccountNature nature)
         {
-            return await _unitOfWork.Repository<VoucherEntry>().Query(noTracking: true)
+            return await _unitOfWork.Repository<VoucherEntry>().Query(asNoTracking: true)
                 .Where(e => e.LedgerId != null
                          && e.Voucher.CompanyId == companyId
                          && e.Voucher.VoucherDate >= from
@@ -61,7 +61,7 @@ public sealed class ProfitabilityAnalysisService
         var today = DateOnly.FromDateTime(DateTime.Today);
 
         // Unlike profitability, no date filter applies: all entries up to any date are aged.
-        var rows = await _unitOfWork.Repository<VoucherEntry>().Query(noTracking: true)
+        var rows = await _unitOfWork.Repository<VoucherEntry>().Query(asNoTracking: true)
             .Where(e => e.LedgerId != null
                      && e.Voucher.CompanyId == companyId
                      && (e.Ledger.Group.Nature == TallyInsightPro.Domain.Enums.AccountNature.Asset
