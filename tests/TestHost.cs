@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using TallyInsightPro.Application;
 using TallyInsightPro.Infrastructure;
 using TallyInsightPro.Infrastructure.Persistence;
@@ -37,6 +39,9 @@ public sealed class TestHost : IAsyncDisposable
             services.AddApplication();
             services.AddInfrastructure(connectionString);
             configure?.Invoke(services);
+            // Quartz keeps the logger factory of the first host in a static, so every test's host
+            // shares one that no host disposes.
+            services.AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance);
         }).Build());
         await host.Get<AppDbContext>().Database.MigrateAsync();
         return host;

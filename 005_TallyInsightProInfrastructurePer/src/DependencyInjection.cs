@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Infrastructure.Persistence;
 using TallyInsightPro.Infrastructure.Security;
+using TallyInsightPro.Infrastructure.Updates;
 using TallyInsightPro.Utilities.Settings;
 
 namespace TallyInsightPro.Infrastructure;
@@ -21,6 +22,7 @@ public static class DependencyInjection
         services.AddSingleton<IPasswordHasher, Pbkdf2PasswordHasher>();
         services.AddSingleton<ITotpService, TotpService>();
         services.AddSingleton<IProtectedSettingStore>(new DataProtectionSettingStore(DataProtectionSettingStore.KeysFolder));
+        services.AddSingleton<IUpdateCheckService, UpdateCheckService>();
         return services;
     }
 }

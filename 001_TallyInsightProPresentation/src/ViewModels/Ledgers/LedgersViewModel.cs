@@ -40,7 +40,7 @@ public sealed partial class LedgersViewModel : ObservableObject
         _drillDownNavigator.ToVouchers(new VoucherBrowserFilter(
             FromDate: today.AddYears(-1),
             ToDate: today,
-            VoucherType: null,
+            VoucherTypeName: null,
             LedgerName: row.Name));
     }
 

@@ -388,7 +388,7 @@ public sealed partial class ReportBuilderViewModel : ObservableObject
 
         try
         {
-            var result = await _reportBuilderService.RunReportAsync(templateId, userId);
+            var result = await _reportBuilderService.RunReportAsync(templateId, userId, "{}");
             ResultTable = ToDataTable(result.Columns, result.Rows);
             // N0 formats the count with group separators and no decimals, for example 12345 as
             // "12,345" in an en-US culture.

@@ -7,7 +7,6 @@ using TallyInsightPro.Analytics.Statistics;
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Domain.Entities;
 using TallyInsightPro.Integration.Sync;
-using TallyInsightPro.Presentation.Abstractions;
 using TallyInsightPro.Presentation.Navigation;
 using System.Collections.ObjectModel;
 using Microsoft.EntityFrameworkCore;
