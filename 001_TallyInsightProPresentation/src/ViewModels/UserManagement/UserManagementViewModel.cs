@@ -190,6 +190,8 @@ public sealed partial class UserManagementViewModel : ObservableObject
         catch (DbUpdateException)
         {
             // The Username column is unique — tell the admin rather than surfacing a raw DB error.
+            // The refused row is dropped from the unit of work, so later saves do not retry it.
+            _unitOfWork.Repository<User>().Remove(user);
             ErrorMessage = $"A user named '{NewUsername}' already exists.";
         }
     }
@@ -205,9 +207,9 @@ public sealed partial class UserManagementViewModel : ObservableObject
             return;
         }
 
-        // This is a tracked query (no asNoTracking), so changing the entity and calling
+        // This is a tracked query (asNoTracking: false), so changing the entity and calling
         // SaveChangesAsync persists it.
-        var user = await _unitOfWork.Repository<User>().Query()
+        var user = await _unitOfWork.Repository<User>().Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == row.UserId);
         if (user is null) return;
 
@@ -231,7 +233,7 @@ public sealed partial class UserManagementViewModel : ObservableObject
         // written.
         if (row.RoleId == newRole.RoleId) return;
 
-        var user = await _unitOfWork.Repository<User>().Query()
+        var user = await _unitOfWork.Repository<User>().Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == row.UserId);
         if (user is null) return;
 
@@ -271,7 +273,7 @@ public sealed partial class UserManagementViewModel : ObservableObject
             return;
         }
 
-        var user = await _unitOfWork.Repository<User>().Query()
+        var user = await _unitOfWork.Repository<User>().Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == row.UserId);
         if (user is null) return;
 
