@@ -12,14 +12,6 @@ namespace TallyInsightPro.Tests;
 
 public class CoreTests
 {
-    private static async Task<int> AddUserAsync(TestHost host, string username, string password, int roleId = 5, bool isActive = true)
-    {
-        var (hash, salt) = host.Get<IPasswordHasher>().HashPassword(password);
-        var user = new User { Username = username, PasswordHash = hash, PasswordSalt = salt, RoleId = roleId, IsActive = isActive, CreatedAt = DateTime.UtcNow };
-        await host.SeedAsync(user);
-        return user.UserId;
-    }
-
     [Fact]
     public async Task Migration_seeds_the_schema_and_the_administrator_changes_the_first_password_then_signs_in()
     {
@@ -59,8 +51,8 @@ public class CoreTests
     {
         await using var host = await TestHost.CreateAsync();
         var auth = host.Get<IAuthService>();
-        await AddUserAsync(host, "clerk", "Right#Pass1");
-        await AddUserAsync(host, "gone", "Right#Pass1", isActive: false);
+        await host.AddUserAsync("clerk", "Right#Pass1");
+        await host.AddUserAsync("gone", "Right#Pass1", isActive: false);
 
         for (var i = 0; i < 4; i++) Assert.False((await auth.LoginAsync("clerk", "wrong")).Succeeded);
         Assert.True((await auth.LoginAsync("clerk", "Right#Pass1")).Succeeded);
@@ -81,7 +73,7 @@ public class CoreTests
     {
         await using var host = await TestHost.CreateAsync();
         var auth = host.Get<IAuthService>();
-        var userId = await AddUserAsync(host, "owner", "Right#Pass1");
+        var userId = await host.AddUserAsync("owner", "Right#Pass1");
 
         var setup = await auth.BeginEnableTwoFactorAsync(userId);
         Assert.StartsWith("otpauth://totp/", setup.ProvisioningUri);
@@ -110,7 +102,7 @@ public class CoreTests
     public async Task Effective_permissions_are_the_role_grants_with_grant_and_deny_overrides_applied()
     {
         await using var host = await TestHost.CreateAsync();
-        var userId = await AddUserAsync(host, "viewer", "Right#Pass1");
+        var userId = await host.AddUserAsync("viewer", "Right#Pass1");
         var resolver = host.Get<IPermissionResolver>();
 
         var viewer = await resolver.GetEffectivePermissionsAsync(userId);

@@ -19,12 +19,6 @@ namespace TallyInsightPro.Tests;
 [Collection("Presentation")]
 public class PresentationTests
 {
-    private static async Task AddUserAsync(TestHost host, string username, string password, int roleId, bool mustChange = false)
-    {
-        var (hash, salt) = host.Get<IPasswordHasher>().HashPassword(password);
-        await host.SeedAsync(new User { Username = username, PasswordHash = hash, PasswordSalt = salt, RoleId = roleId, MustChangePassword = mustChange, CreatedAt = DateTime.UtcNow });
-    }
-
     [Fact]
     public async Task Database_setup_dialog_tests_the_connection_and_raises_its_events()
     {
@@ -55,7 +49,7 @@ public class PresentationTests
     public async Task The_administrator_is_led_through_the_password_change_and_the_menu_follows_each_users_permissions()
     {
         await using var host = await PresentationHost.CreateAsync(new AppSettings());
-        await AddUserAsync(host, "viewer", "Viewer#Pass1", roleId: 5);
+        await host.AddUserAsync("viewer", "Viewer#Pass1", roleId: 5);
         var shell = host.Get<ShellViewModel>();
         var login = Assert.IsType<LoginViewModel>(shell.CurrentViewModel);
 
@@ -90,7 +84,7 @@ public class PresentationTests
     {
         var settings = new AppSettings();
         await using var host = await PresentationHost.CreateAsync(settings);
-        await AddUserAsync(host, "clerk", "Clerk#Pass1", roleId: 5);
+        await host.AddUserAsync("clerk", "Clerk#Pass1", roleId: 5);
 
         var wrong = host.Get<LoginViewModel>();
         (wrong.Username, wrong.Password) = ("clerk", "nope");

@@ -75,9 +75,7 @@ public class ScreenTests
         await screen.DiscoverFromTallyCommand.ExecuteAsync(null);
         Assert.StartsWith("Could not connect to Tally Prime", screen.ErrorMessage);
 
-        var (hash, salt) = host.Get<IPasswordHasher>().HashPassword("Viewer#Pass1");
-        await host.SeedAsync(new User { Username = "viewer", PasswordHash = hash, PasswordSalt = salt, RoleId = 5 });
-        session.SetUser(2, "viewer", "Viewer");
+        session.SetUser(await host.AddUserAsync("viewer", "Viewer#Pass1"), "viewer", "Viewer");
         var viewerScreen = host.Get<CompaniesViewModel>();
         await viewerScreen.LoadCommand.ExecuteAsync(null);
         Assert.False(viewerScreen.SyncNowCommand.CanExecute(viewerScreen.Companies.Single()));

@@ -4,6 +4,8 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using TallyInsightPro.Application;
+using TallyInsightPro.Application.Interfaces;
+using TallyInsightPro.Domain.Entities;
 using TallyInsightPro.Infrastructure;
 using TallyInsightPro.Infrastructure.Persistence;
 
@@ -57,6 +59,15 @@ public sealed class TestHost : IAsyncDisposable
         await using var db = NewContext();
         db.AddRange(entities);
         await db.SaveChangesAsync();
+    }
+
+    /// <summary>Stores a user with a hashed password (roles: 1 Administrator, 5 Viewer) and returns its id.</summary>
+    public async Task<int> AddUserAsync(string username, string password, int roleId = 5, bool isActive = true)
+    {
+        var (hash, salt) = Get<IPasswordHasher>().HashPassword(password);
+        var user = new User { Username = username, PasswordHash = hash, PasswordSalt = salt, RoleId = roleId, IsActive = isActive, CreatedAt = DateTime.UtcNow };
+        await SeedAsync(user);
+        return user.UserId;
     }
 
     public async ValueTask DisposeAsync()
