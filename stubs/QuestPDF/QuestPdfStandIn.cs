@@ -22,10 +22,8 @@ namespace QuestPDF.Infrastructure
     public sealed class TextStyle
     {
         internal float Size { get; private init; } = 12;
-        internal bool IsBold { get; private init; }
         public static TextStyle Default { get; } = new();
-        public TextStyle FontSize(float value) => new() { Size = value, IsBold = IsBold };
-        internal TextStyle WithBold() => new() { Size = Size, IsBold = true };
+        public TextStyle FontSize(float value) => new() { Size = value };
     }
 }
 
@@ -203,7 +201,7 @@ namespace QuestPDF.Fluent
         // ---- layout -------------------------------------------------------------------------
 
         private static XFont Font(PageDescriptor page, TextSpanDescriptor span) =>
-            new("Sans", span.Size ?? page.Style.Size, span.IsBold || page.Style.IsBold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
+            new("Sans", span.Size ?? page.Style.Size, span.IsBold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
 
         private static double TextHeight(PageDescriptor page, TextDescriptor? text) =>
             text is null || text.Spans.Count == 0 ? 0 : text.Spans.Max(s => Font(page, s).GetHeight());
