@@ -17,7 +17,7 @@ public class OdbcTests
     {
         var settings = new MySqlConnector.MySqlConnectionStringBuilder(host.ConnectionString);
         var ini = Path.Combine(Path.GetTempPath(), $"odbc-{Guid.NewGuid():N}.ini");
-        File.WriteAllText(ini, $"[{dsn}]\nDriver = /usr/lib/x86_64-linux-gnu/odbc/libmaodbc.so\nServer = {settings.Server}\n" +
+        File.WriteAllText(ini, $"[{dsn}]\nDriver = MariaDB Unicode\nServer = {settings.Server}\n" +
             $"User = {settings.UserID}\nPassword = {settings.Password}\nDatabase = {settings.Database}\n");
         // The driver manager reads the native environment, which Environment.SetEnvironmentVariable does not change.
         setenv("ODBCINI", ini, 1);

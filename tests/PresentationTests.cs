@@ -136,7 +136,7 @@ public class PresentationTests
     public async Task Connection_tests_report_on_the_database_and_on_tally_and_on_a_port_where_nothing_listens()
     {
         using var tally = new StandIn();
-        await using var host = await PresentationHost.CreateAsync(new AppSettings { TallyPort = tally.Port });
+        await using var host = await PresentationHost.CreateAsync(new AppSettings { TallyHost = "127.0.0.1", TallyPort = tally.Port });
         var screen = host.Get<SettingsViewModel>();
 
         await screen.TestSqlConnectionCommand.ExecuteAsync(null);

@@ -152,6 +152,8 @@ public class ReportingTests
     {
         await using var host = await CreateHostAsync();
         var rows = Enumerable.Range(1, 60).Select(i => (IReadOnlyList<object>)[$"Party {i}", i * 10m, new DateOnly(2026, 5, 1)]).ToList();
+        const string longName = "Shree Ganesh Agro Industries and Cold Storage Private Limited, Warehouse No. 7, Nashik Road";
+        rows.AddRange([[longName, 1m, new DateOnly(2026, 5, 2)], ["Paid in full, \"thanks\"\nsee note", 2m, new DateOnly(2026, 5, 3)]]);
 
         var pdf = await ExportAsync(host, "PDF", Sample with { Rows = rows });
 
@@ -170,6 +172,10 @@ public class ReportingTests
         Assert.Contains("Party 60", pages[2]);
         Assert.Contains("600.00", text);
         Assert.Contains("01-May-2026", text);
+        // Wrapped within their cells, so each value reads back whole, its line break kept apart.
+        var words = string.Join(' ', text.Split((char[])[' ', '\n'], StringSplitOptions.RemoveEmptyEntries));
+        Assert.Contains(longName, words);
+        Assert.Contains("Paid in full, \"thanks\" see note", words);
     }
 
     [Fact]

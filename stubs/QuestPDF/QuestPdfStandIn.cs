@@ -1,7 +1,8 @@
 // STAND-IN, NOT QUESTPDF: the QuestPDF package is not served here, so this holds only the types and
 // members that TallyInsightPro's QuestPdfEngine calls, written from those calls. It lays out one page
 // design (size, margin, header, a table whose rows run onto as many pages as they need, a footer with
-// page numbers) and draws it with PDFsharp, using fonts found on this machine.
+// page numbers), wrapping each text to its box, and draws it with PDFsharp, using fonts found on this
+// machine.
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -182,7 +183,9 @@ namespace QuestPDF.Fluent
                 throw new InvalidOperationException("Set QuestPDF.Settings.License before generating a document.");
             GlobalFontSettings.FontResolver ??= new MachineFontResolver();
 
-            var laidOut = _pages.SelectMany(page => Paginate(page).Select(rows => (page, rows))).ToList();
+            // Text is measured while rows are laid out, before any page is drawn.
+            using var measure = XGraphics.CreateMeasureContext(new XSize(1, 1), XGraphicsUnit.Point, XPageDirection.Downwards);
+            var laidOut = _pages.SelectMany(page => Paginate(measure, page).Select(rows => (page, rows))).ToList();
             using var pdf = new PdfDocument();
             for (var i = 0; i < laidOut.Count; i++)
             {
@@ -200,35 +203,78 @@ namespace QuestPDF.Fluent
 
         // ---- layout -------------------------------------------------------------------------
 
-        private static XFont Font(PageDescriptor page, TextSpanDescriptor span) =>
-            new("Sans", span.Size ?? page.Style.Size, span.IsBold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
+        /// <summary>A text is set in its first span's font: each text QuestPdfEngine writes has one font.</summary>
+        private static XFont Font(PageDescriptor page, TextDescriptor text) =>
+            new("Sans", text.Spans[0].Size ?? page.Style.Size, text.Spans[0].IsBold ? XFontStyleEx.Bold : XFontStyleEx.Regular);
 
-        private static double TextHeight(PageDescriptor page, TextDescriptor? text) =>
-            text is null || text.Spans.Count == 0 ? 0 : text.Spans.Max(s => Font(page, s).GetHeight());
+        /// <summary>
+        /// A box's text in lines that fit its width: broken at the line breaks in the value, then
+        /// between words, and inside a word wider than the box.
+        /// </summary>
+        private static List<string> Lines(XGraphics gfx, PageDescriptor page, Container c, double width, int pageNumber, int totalPages)
+        {
+            if (c.Text is not { Spans.Count: > 0 } text) return [];
+            var font = Font(page, text);
+            var room = width - 2 * c.PaddingAll;
+            bool Fits(string value) => gfx.MeasureString(value, font).Width <= room;
+            var lines = new List<string>();
+            var value = string.Concat(text.Spans.Select(s => s.PageText?.Invoke(pageNumber, totalPages) ?? s.Value));
+            foreach (var paragraph in value.ReplaceLineEndings("\n").Split('\n'))
+            {
+                var line = string.Empty;
+                foreach (var word in paragraph.Split(' '))
+                {
+                    var next = line.Length == 0 ? word : line + " " + word;
+                    if (line.Length > 0 && !Fits(next))
+                    {
+                        lines.Add(line);
+                        next = word;
+                    }
+                    while (next.Length > 1 && !Fits(next))
+                    {
+                        var cut = Math.Max(1, Enumerable.Range(1, next.Length - 1).LastOrDefault(n => Fits(next[..n])));
+                        lines.Add(next[..cut]);
+                        next = next[cut..];
+                    }
+                    line = next;
+                }
+                lines.Add(line);
+            }
+            return lines;
+        }
 
-        private static double Height(PageDescriptor page, Container c) => c.PaddingTop + 2 * c.PaddingAll + TextHeight(page, c.Text) + c.BorderBottom;
+        private static double Height(XGraphics gfx, PageDescriptor page, Container c, double width) =>
+            c.PaddingTop + 2 * c.PaddingAll + c.BorderBottom
+            + (c.Text is { Spans.Count: > 0 } text ? Lines(gfx, page, c, width, 0, 0).Count * Font(page, text).GetHeight() : 0);
+
+        private static double PageWidth(PageDescriptor page) => page.PageSize.Width - 2 * page.MarginPoints;
 
         private static List<List<Container>> Rows(TableDescriptor table, TableCellDescriptor cells) =>
             cells.Cells.Chunk(Math.Max(1, table.Columns.Weights.Count)).Select(r => r.ToList()).ToList();
 
-        private static double RowHeight(PageDescriptor page, List<Container> row) => row.Count == 0 ? 0 : row.Max(c => Height(page, c));
+        private static double ColumnWidth(PageDescriptor page, TableDescriptor table, int column) =>
+            column < table.Columns.Weights.Count ? PageWidth(page) * table.Columns.Weights[column] / table.Columns.Weights.Sum() : 0;
 
-        private static (double Top, double Bottom) ContentArea(PageDescriptor page) =>
-            (page.MarginPoints + Height(page, page.HeaderContainer),
-             page.PageSize.Height - page.MarginPoints - Height(page, page.FooterContainer));
+        /// <summary>A row is as tall as its tallest cell.</summary>
+        private static double RowHeight(XGraphics gfx, PageDescriptor page, TableDescriptor table, List<Container> row) =>
+            row.Count == 0 ? 0 : row.Select((c, i) => Height(gfx, page, c, ColumnWidth(page, table, i))).Max();
+
+        private static (double Top, double Bottom) ContentArea(XGraphics gfx, PageDescriptor page) =>
+            (page.MarginPoints + Height(gfx, page, page.HeaderContainer, PageWidth(page)),
+             page.PageSize.Height - page.MarginPoints - Height(gfx, page, page.FooterContainer, PageWidth(page)));
 
         /// <summary>The body rows each page of this design holds; a design without a table is one page.</summary>
-        private static List<List<List<Container>>> Paginate(PageDescriptor page)
+        private static List<List<List<Container>>> Paginate(XGraphics gfx, PageDescriptor page)
         {
             var table = page.ContentContainer.Table;
             if (table is null) return [[]];
-            var (top, bottom) = ContentArea(page);
-            var available = bottom - top - page.ContentContainer.PaddingTop - RowHeight(page, Rows(table, table.HeaderCells).FirstOrDefault() ?? []);
+            var (top, bottom) = ContentArea(gfx, page);
+            var available = bottom - top - page.ContentContainer.PaddingTop - RowHeight(gfx, page, table, Rows(table, table.HeaderCells).FirstOrDefault() ?? []);
             var pages = new List<List<List<Container>>> { new() };
             double used = 0;
             foreach (var row in Rows(table, table.BodyCells))
             {
-                var height = RowHeight(page, row);
+                var height = RowHeight(gfx, page, table, row);
                 if (used + height > available && pages[^1].Count > 0)
                 {
                     pages.Add([]);
@@ -244,8 +290,8 @@ namespace QuestPDF.Fluent
 
         private static void DrawPage(XGraphics gfx, PageDescriptor page, List<List<Container>> rows, int pageNumber, int totalPages)
         {
-            var width = page.PageSize.Width - 2 * page.MarginPoints;
-            var (top, bottom) = ContentArea(page);
+            var width = PageWidth(page);
+            var (top, bottom) = ContentArea(gfx, page);
             DrawBox(gfx, page, page.HeaderContainer, page.MarginPoints, page.MarginPoints, width, pageNumber, totalPages);
             DrawBox(gfx, page, page.FooterContainer, page.MarginPoints, bottom, width, pageNumber, totalPages);
 
@@ -256,14 +302,13 @@ namespace QuestPDF.Fluent
                 DrawBox(gfx, page, content, page.MarginPoints, top, width, pageNumber, totalPages);
                 return;
             }
-            var weights = table.Columns.Weights;
             foreach (var row in Rows(table, table.HeaderCells).Take(1).Concat(rows))
             {
-                var height = RowHeight(page, row);
+                var height = RowHeight(gfx, page, table, row);
                 var x = (double)page.MarginPoints;
                 for (var i = 0; i < row.Count; i++)
                 {
-                    var cellWidth = width * (i < weights.Count ? weights[i] / weights.Sum() : 0);
+                    var cellWidth = ColumnWidth(page, table, i);
                     DrawBox(gfx, page, row[i], x, y, cellWidth, pageNumber, totalPages, height);
                     x += cellWidth;
                 }
@@ -274,7 +319,7 @@ namespace QuestPDF.Fluent
         private static void DrawBox(XGraphics gfx, PageDescriptor page, Container c, double x, double y, double width,
             int pageNumber, int totalPages, double? height = null)
         {
-            var boxHeight = height ?? Height(page, c);
+            var boxHeight = height ?? Height(gfx, page, c, width);
             var top = y + c.PaddingTop;
             if (c.Background is { } background)
                 gfx.DrawRectangle(new XSolidBrush(XColor.FromArgb(Convert.ToInt32(background.TrimStart('#'), 16) | unchecked((int)0xFF000000))), x, top, width, boxHeight - c.PaddingTop);
@@ -283,28 +328,16 @@ namespace QuestPDF.Fluent
                 var color = c.BorderColor is { } b ? XColor.FromArgb(Convert.ToInt32(b.TrimStart('#'), 16) | unchecked((int)0xFF000000)) : XColors.Black;
                 gfx.DrawLine(new XPen(color, c.BorderBottom), x, y + boxHeight, x + width, y + boxHeight);
             }
-            if (c.Text is not { } text) return;
+            if (c.Text is not { Spans.Count: > 0 } text) return;
 
-            // Adjacent spans in one font are drawn as one run, so "3 / 12" keeps its spacing.
-            var spans = new List<(string Text, XFont Font)>();
-            foreach (var span in text.Spans)
+            var font = Font(page, text);
+            var lineTop = top + c.PaddingAll;
+            foreach (var line in Lines(gfx, page, c, width, pageNumber, totalPages))
             {
-                var (value, font) = (span.PageText?.Invoke(pageNumber, totalPages) ?? span.Value, Font(page, span));
-                if (spans.Count > 0 && spans[^1].Font.Size == font.Size && spans[^1].Font.Bold == font.Bold)
-                    spans[^1] = (spans[^1].Text + value, spans[^1].Font);
-                else
-                    spans.Add((value, font));
+                var left = c.Centered ? x + (width - gfx.MeasureString(line, font).Width) / 2 : x + c.PaddingAll;
+                gfx.DrawString(line, font, XBrushes.Black, new XPoint(left, lineTop + font.GetHeight() * 0.8));
+                lineTop += font.GetHeight();
             }
-            var textWidth = spans.Sum(s => gfx.MeasureString(s.Text, s.Font).Width);
-            var left = c.Centered ? x + (width - textWidth) / 2 : x + c.PaddingAll;
-            var state = gfx.Save();
-            gfx.IntersectClip(new XRect(x + c.PaddingAll, top, Math.Max(0, width - 2 * c.PaddingAll), boxHeight));
-            foreach (var (value, font) in spans)
-            {
-                gfx.DrawString(value, font, XBrushes.Black, new XPoint(left, top + c.PaddingAll + font.GetHeight() * 0.8));
-                left += gfx.MeasureString(value, font).Width;
-            }
-            gfx.Restore(state);
         }
     }
 

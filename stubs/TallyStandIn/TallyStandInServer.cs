@@ -20,7 +20,9 @@ public sealed class TallyStandInServer : IDisposable
     public TallyStandInServer(int port, string dataFile)
     {
         _dataFile = dataFile;
+        // Loopback only, by name and by address, as the Tally host setting may give either.
         _listener.Prefixes.Add($"http://localhost:{port}/");
+        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
     }
 
     public void Start()
