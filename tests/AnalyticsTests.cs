@@ -40,7 +40,7 @@ public class AnalyticsTests
     {
         await using var host = await CreateHostAsync();
         var books = await CreateAsync(host, ("Rice", null));
-        await books.AddVoucherAsync("Purchase", 1, 3000, books.Line("Kiran Traders", 3000, false), books.Stock("Rice", 30, 3000, true));
+        await books.AddVoucherAsync("Purchase", 1, 3000, books.Line("Kiran Traders", 3000, false), books.Line("Purchase", 3000, true), books.Stock("Rice", 30, 3000, true));
         await books.AddVoucherAsync("Purchase", 1, 500, books.Line("Metro Mart", 500, false));
         await books.AddVoucherAsync("Purchase", 4, 700, books.Line("Kiran Traders", 700, false));
         await books.AddVoucherAsync("Sales", 1, 800, books.Line("Ravi Stores", 800, true));
@@ -72,24 +72,23 @@ public class AnalyticsTests
     }
 
     [Fact]
-    public async Task Profitability_sums_sales_purchases_income_and_expense_and_ageing_buckets_outstanding_by_age()
+    public async Task Profitability_nets_income_less_expense_ledgers_beside_sales_and_purchases_and_ageing_buckets_outstanding_by_age()
     {
         await using var host = await CreateHostAsync();
         var books = await CreateAsync(host);
-        await books.AddVoucherAsync("Sales", 1, 1000, books.Line("Ravi Stores", 1000, true));
-        await books.AddVoucherAsync("Purchase", 5, 600, books.Line("Kiran Traders", 600, false));
-        await books.AddVoucherAsync("Receipt", 3, 50, books.Line("Interest Received", 50, false));
-        await books.AddVoucherAsync("Payment", 2, 200, books.Line("Rent", 200, true));
+        await books.AddVoucherAsync("Sales", 1, 1050, books.Line("Ravi Stores", 1050, true), books.Line("Sales", 1000, false), books.Line("Output GST", 50, false));
+        await books.AddVoucherAsync("Purchase", 5, 600, books.Line("Purchase", 600, true), books.Line("Kiran Traders", 600, false));
         await books.AddVoucherAsync("Sales", 45, 300, books.Line("Ravi Stores", 300, true));
         await books.AddVoucherAsync("Sales", 75, 800, books.Line("Metro Mart", 800, true));
         await books.AddVoucherAsync("Sales", 120, 500, books.Line("Metro Mart", 500, true));
         var profitability = host.Get<ProfitabilityAnalysisService>();
         var id = books.Company.CompanyId;
 
-        Assert.Equal(new ProfitabilityResult(1000, 600, 50, 200, 400, 250), await profitability.GetProfitabilityAsync(id, Today.AddDays(-30), Today));
+        Assert.Equal(new ProfitabilityResult(1050, 0, 1000, 0, 1050, 1000), await profitability.GetProfitabilityAsync(id, Today.AddDays(-1), Today));
+        Assert.Equal(new ProfitabilityResult(1050, 600, 1000, 600, 450, 400), await profitability.GetProfitabilityAsync(id, Today.AddDays(-30), Today));
         var ageing = (await profitability.GetOutstandingAgeingAsync(id)).OrderBy(r => r.LedgerName).ToList();
         Assert.Equal(
-            [new("Kiran Traders", -600, 0, 0, 0), new("Metro Mart", 0, 0, 800, 500), new AgeingRow("Ravi Stores", 1000, 300, 0, 0)],
+            [new("Kiran Traders", -600, 0, 0, 0), new("Metro Mart", 0, 0, 800, 500), new("Output GST", -50, 0, 0, 0), new AgeingRow("Ravi Stores", 1050, 300, 0, 0)],
             ageing);
     }
 
@@ -111,7 +110,7 @@ public class AnalyticsTests
 
         var stats = await statistics.GetLocalStatisticsAsync(id, Today.AddDays(-10), Today);
 
-        Assert.Equal((4, 5, 1, 1, 1, 2), (stats.GroupCount, stats.LedgerCount, stats.StockItemCount, stats.GodownCount, stats.CostCentreCount, stats.VoucherTypeCount));
+        Assert.Equal((7, 8, 1, 1, 1, 2), (stats.GroupCount, stats.LedgerCount, stats.StockItemCount, stats.GodownCount, stats.CostCentreCount, stats.VoucherTypeCount));
         Assert.Equal((3, 220m), (stats.TotalVoucherCount, stats.TotalVoucherAmount));
         Assert.Equal([new("Sales", 2, 150m), new VoucherTypeStat("Receipt", 1, 70m)], stats.ByVoucherType);
         Assert.Equal((Today.AddDays(-40), Today.AddDays(-1)), (stats.EarliestVoucherDate, stats.LatestVoucherDate));
@@ -125,8 +124,8 @@ public class AnalyticsTests
     {
         await using var host = await CreateHostAsync();
         var books = await CreateAsync(host, ("Rice", null), ("Salt", null));
-        await books.AddVoucherAsync("Sales", 5, 800, books.Line("Ravi Stores", 800, true), books.Stock("Rice", 8, 800, false));
-        await books.AddVoucherAsync("Sales", 45, 1000, books.Line("Ravi Stores", 1000, true));
+        await books.AddVoucherAsync("Sales", 5, 800, books.Line("Ravi Stores", 800, true), books.Line("Sales", 800, false), books.Stock("Rice", 8, 800, false));
+        await books.AddVoucherAsync("Sales", 45, 1000, books.Line("Ravi Stores", 1000, true), books.Line("Sales", 1000, false));
         await books.AddVoucherAsync("Sales", 120, 500, books.Line("Metro Mart", 500, true));
 
         var insights = await host.Get<IAiInsightService>().GetInsightsAsync(books.Company.CompanyId);

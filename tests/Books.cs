@@ -19,7 +19,10 @@ public sealed class Books
 
     private Books(TestHost host) => _host = host;
 
-    /// <summary>Ledgers: Ravi Stores and Metro Mart (Asset), Kiran Traders (Liability), Interest Received (Income), Rent (Expense).</summary>
+    /// <summary>
+    /// Ledgers: Ravi Stores and Metro Mart (Asset), Kiran Traders and Output GST (Liability), Sales and
+    /// Interest Received (Income), Purchase and Rent (Expense).
+    /// </summary>
     public static async Task<Books> CreateAsync(TestHost host, params (string Name, decimal? ReorderLevel)[] items)
     {
         var books = new Books(host);
@@ -28,7 +31,9 @@ public sealed class Books
         Group G(string name, AccountNature nature) => new() { CompanyId = id, Name = name, Nature = nature, TallyGuid = name };
         var (debtors, creditors, income, expense) = (G("Sundry Debtors", AccountNature.Asset), G("Sundry Creditors", AccountNature.Liability),
             G("Indirect Incomes", AccountNature.Income), G("Indirect Expenses", AccountNature.Expense));
-        foreach (var (name, group) in new[] { ("Ravi Stores", debtors), ("Metro Mart", debtors), ("Kiran Traders", creditors), ("Interest Received", income), ("Rent", expense) })
+        var (taxes, sales, purchase) = (G("Duties & Taxes", AccountNature.Liability), G("Sales Accounts", AccountNature.Income), G("Purchase Accounts", AccountNature.Expense));
+        foreach (var (name, group) in new[] { ("Ravi Stores", debtors), ("Metro Mart", debtors), ("Kiran Traders", creditors), ("Interest Received", income), ("Rent", expense),
+                     ("Output GST", taxes), ("Sales", sales), ("Purchase", purchase) })
             books.Ledgers[name] = new Ledger { CompanyId = id, Name = name, Group = group, TallyGuid = name };
         foreach (var (name, reorder) in items)
             books.Items[name] = new StockItem { CompanyId = id, Name = name, ReorderLevel = reorder, TallyGuid = name };

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using ClosedXML.Excel;
@@ -127,7 +128,11 @@ public class ReportingTests
     {
         await using var host = await CreateHostAsync();
 
+        // Dates keep the Gregorian calendar under a culture whose own calendar differs.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
         var text = Encoding.UTF8.GetString(await ExportAsync(host, "CSV", Sample)).TrimStart('\uFEFF');
+        CultureInfo.CurrentCulture = culture;
 
         Assert.Equal("Party,Amount,Date\n\"Ravi, Stores\",1500.5,2026-05-02\n\"Say \"\"hi\"\"\nthere\",300,2026-05-10\n", text.Replace("\r\n", "\n"));
     }

@@ -132,14 +132,14 @@ public class ScreenTests
         await PresentationHost.WaitUntilAsync(() => !statistics.IsLoading);
 
         Assert.Null(statistics.LoadError);
-        Assert.Equal((7, 6, 2, 3), (statistics.GroupCount, statistics.LedgerCount, statistics.StockItemCount, statistics.TotalVoucherCount));
+        Assert.Equal((6, 6, 2, 3), (statistics.GroupCount, statistics.LedgerCount, statistics.StockItemCount, statistics.TotalVoucherCount));
         Assert.Equal("05 Apr 2026 – 10 Nov 2026", statistics.VoucherDateCoverageText);
         Assert.Equal(["Purchase", "Receipt", "Sales"], statistics.VoucherTypeRows.Select(r => r.VoucherTypeName).Order());
         Assert.All(statistics.ReconciliationRows, r => Assert.Equal("Not verified", r.StatusText));
 
         await statistics.VerifyWithTallyCommand.ExecuteAsync(null);
         Assert.True(statistics.HasVerified);
-        Assert.Equal(["Mismatch by 1", "Matched", "Matched", "Matched"], statistics.ReconciliationRows.Select(r => r.StatusText));
+        Assert.All(statistics.ReconciliationRows, r => Assert.Equal("Matched", r.StatusText));
         Assert.All(statistics.VoucherTypeRows, r => Assert.True(r.IsMatched));
 
         statistics.DrillDownToVoucherTypeCommand.Execute("Receipt");
@@ -159,8 +159,9 @@ public class ScreenTests
         await ledgers.LoadCommand.ExecuteAsync(null);
         Assert.Equal(6, ledgers.Ledgers.Count);
         Assert.Contains("Sundry Creditors", ledgers.GroupNames);
-        // Cash: opening -25,000, then 5,000 and 2,500 in and 1,500 out.
-        Assert.Equal(-19000, ledgers.Ledgers.Single(l => l.Name == "Cash").Balance);
+        // Cash: opening 25,000 Dr (Tally's -25000), then 5,000 and 2,500 in and 1,500 out.
+        var cash = ledgers.Ledgers.Single(l => l.Name == "Cash");
+        Assert.Equal((25000, "31,000.00 Dr"), (cash.OpeningBalance, cash.BalanceDisplay));
         ledgers.SearchText = "stores";
         await ledgers.ApplyFiltersCommand.ExecuteAsync(null);
         Assert.Equal(["Ravi Stores"], ledgers.Ledgers.Select(l => l.Name));

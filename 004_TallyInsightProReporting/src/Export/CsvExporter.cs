@@ -36,8 +36,8 @@ public sealed class CsvExporter : IExporter
     {
         null => string.Empty,
         decimal d => d.ToString(CultureInfo.InvariantCulture),
-        DateOnly date => date.ToString("yyyy-MM-dd"),
-        DateTime dt => dt.ToString("yyyy-MM-dd HH:mm:ss"),
+        DateOnly date => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        DateTime dt => dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
         _ => value.ToString() ?? string.Empty,
     };
 

@@ -28,9 +28,9 @@ public sealed class ProfitabilityAnalysisService
             await vouchers.Where(v => EF.Functions.Like(v.VoucherType.Name, pattern))
                           .SumAsync(v => v.TotalAmount, ct);
 
-        // Sums entry amounts without regard to the debit flag, so debits and credits of the nature
-        // add together.
-        async Task<decimal> ByNature(TallyInsightPro.Domain.Enums.AccountNature nature)
+        // Signed by the nature's own side: credits less debits for income, debits less credits
+        // for expense.
+        async Task<decimal> ByNature(TallyInsightPro.Domain.Enums.AccountNature nature, bool debitSide)
         {
             return await _unitOfWork.Repository<VoucherEntry>().Query(asNoTracking: true)
                 .Where(e => e.LedgerId != null
@@ -38,17 +38,19 @@ public sealed class ProfitabilityAnalysisService
                          && e.Voucher.VoucherDate >= from
                          && e.Voucher.VoucherDate <= to
                          && e.Ledger.Group.Nature == nature)
-                .SumAsync(e => e.Amount, ct);
+                .SumAsync(e => e.IsDebit == debitSide ? e.Amount : -e.Amount, ct);
         }
 
         var sales   = await VType("%sales%");
         var cogs    = await VType("%purchase%");
-        var income  = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Income);
-        var expense = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Expense);
+        var income  = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Income, debitSide: false);
+        var expense = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Expense, debitSide: true);
 
         var gross = sales - cogs;
-        // Example: sales 1000, purchases 600, income 50, expense 200 gives gross 400 and net 250.
-        var net   = gross + income - expense;
+        // Sales and purchases post to Income- and Expense-nature ledgers, so net comes from those
+        // alone. Example: a sale of 1000 plus 50 tax and a purchase of 600 give sales 1050, gross
+        // 450, income 1000, expense 600 and net 400.
+        var net   = income - expense;
 
         return new ProfitabilityResult(sales, cogs, income, expense, gross, net);
     }

@@ -5,7 +5,8 @@ using TallyInsightPro.Domain.Entities;
 namespace TallyInsightPro.Analytics.Purchase;
 
 /// <summary>
-/// Purchase analytics over voucher entries of vouchers with the Purchase voucher type.
+/// Purchase analytics over the vendor side (credit lines) of vouchers with the Purchase voucher
+/// type.
 /// </summary>
 public sealed class PurchaseAnalysisService
 {
@@ -17,13 +18,15 @@ public sealed class PurchaseAnalysisService
     private IQueryable<VoucherEntry> PurchaseEntries(int companyId, DateOnly from, DateOnly to)
     {
         // Entries without a ledger are dropped here, so totals cover only ledger-linked entries
-        // and the vendor query can dereference the ledger.
+        // and the vendor query can dereference the ledger. Only credit lines are the vendor's; the
+        // debit lines (the purchase ledger, taxes) are the same purchase seen from the other side.
         return _unitOfWork.Repository<VoucherEntry>().Query(true)
             .Where(e => e.Voucher.CompanyId == companyId
                         && e.Voucher.VoucherType.Name == PurchaseVoucherTypeName
                         && e.Voucher.VoucherDate >= from
                         && e.Voucher.VoucherDate <= to
-                        && e.LedgerId != null);
+                        && e.LedgerId != null
+                        && !e.IsDebit);
     }
 
     /// <summary>Daily total purchase amount across purchase vouchers in the date range.</summary>

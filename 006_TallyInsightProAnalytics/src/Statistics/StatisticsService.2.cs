@@ -16,7 +16,9 @@ public sealed class StatisticsService
     {
         // The counts run one after another because a single EF Core context cannot run concurrent
         // queries.
-        var groupCount        = await _unitOfWork.Repository<Group>().Query(true).CountAsync(g  => g.CompanyId  == companyId, ct);
+        // The "Primary" group that sync creates for ledgers at Tally's root is left out: Tally
+        // never lists its root, so the count compares with Tally's.
+        var groupCount        = await _unitOfWork.Repository<Group>().Query(true).CountAsync(g  => g.CompanyId  == companyId && g.Name != "Primary", ct);
         var ledgerCount       = await _unitOfWork.Repository<Ledger>().Query(true).CountAsync(l => l.CompanyId  == companyId, ct);
         var stockItemCount    = await _unitOfWork.Repository<StockItem>().Query(true).CountAsync(si => si.CompanyId == companyId, ct);
         var godownCount       = await _unitOfWork.Repository<Godown>().Query(true).CountAsync(g  => g.CompanyId  == companyId, ct);

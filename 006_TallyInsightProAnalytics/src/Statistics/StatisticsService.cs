@@ -7,7 +7,7 @@ namespace TallyInsightPro.Analytics.Statistics;
 /// <summary>
 /// Snapshot of the local mirror's collection counts and voucher-side aggregates.
 /// </summary>
-/// <param name="GroupCount">Number of <see cref="Group"/> rows in the local mirror.</param>
+/// <param name="GroupCount">Number of <see cref="Group"/> rows in the local mirror, less the "Primary" group sync creates.</param>
 /// <param name="LedgerCount">Number of <see cref="Ledger"/> rows.</param>
 /// <param name="StockItemCount">Number of <see cref="StockItem"/> rows.</param>
 /// <param name="GodownCount">Number of <see cref="Godown"/> rows.</param>

@@ -98,16 +98,18 @@ public sealed partial class LedgersViewModel : ObservableObject
                 query = query.Where(l => l.Group.Name == SelectedGroupName);
 
             // Closing balance = opening balance plus the signed sum of the
-            // ledger's voucher entries (debits positive, credits negative).
+            // ledger's voucher entries (debits positive, credits negative). The
+            // opening balance is stored with Tally's sign (debit negative), so it
+            // is negated to match.
             var rows = await query
                 .OrderBy(l => l.Name)
                 .Select(l => new LedgerRowViewModel(
                     l.LedgerId,
                     l.Name,
                     l.Group.Name,
-                    l.OpeningBalance,
+                    -l.OpeningBalance,
                     l.GstNumber,
-                    l.OpeningBalance
+                    -l.OpeningBalance
                         + l.VoucherEntries.Sum(e => (decimal?)(e.IsDebit ? e.Amount : -e.Amount) ?? 0m)))
                 .ToListAsync();
 
