@@ -25,37 +25,46 @@ namespace TallyInsightPro.Tests;
 [CollectionDefinition("Presentation")]
 public sealed class PresentationCollection;
 
+/// <summary>
+/// Hosts with the default logging, as App.BuildHost builds them: Quartz keeps a started host's
+/// logger factory in a static, so these run alone, after the others.
+/// </summary>
+[CollectionDefinition("Startup", DisableParallelization = true)]
+public sealed class StartupCollection;
+
 public static class PresentationHost
 {
     /// <summary>The registrations App.BuildHost makes (less the WPF window), on a test database.</summary>
     public static async Task<TestHost> CreateAsync(AppSettings settings)
     {
-        TestHost? built = null;
-        built = await TestHost.CreateAsync(services =>
-        {
-            services.AddSingleton(settings);
-            services.AddIntegration(settings.TallyHost, settings.TallyPort);
-            services.AddReporting();
-            services.AddAnalytics();
-            services.AddQuartz();
-            services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
-            services.AddSingleton<INavigationService, NavigationService>();
-            services.AddSingleton<IDrillDownNavigator, DrillDownNavigator>();
-            services.AddTransient<ShellViewModel>();
-            services.AddTransient<LoginViewModel>();
-            services.AddTransient<DashboardViewModel>();
-            services.AddTransient<StatisticsViewModel>();
-            services.AddTransient<CompaniesViewModel>();
-            services.AddTransient<LedgersViewModel>();
-            services.AddTransient<StockItemsViewModel>();
-            services.AddTransient<VoucherBrowserViewModel>();
-            services.AddTransient<ReportBuilderViewModel>();
-            services.AddTransient<DashboardBuilderViewModel>();
-            services.AddTransient<UserManagementViewModel>();
-            services.AddTransient<SettingsViewModel>();
-        });
+        var built = await TestHost.CreateAsync(services => AddProgram(services, settings));
         settings.SqlConnectionString = built.ConnectionString;
         return built;
+    }
+
+    /// <summary>App.BuildHost's registrations beside AddApplication and AddInfrastructure.</summary>
+    public static void AddProgram(IServiceCollection services, AppSettings settings)
+    {
+        services.AddSingleton(settings);
+        services.AddIntegration(settings.TallyHost, settings.TallyPort);
+        services.AddReporting();
+        services.AddAnalytics();
+        services.AddQuartz();
+        services.AddQuartzHostedService(options => options.WaitForJobsToComplete = true);
+        services.AddSingleton<INavigationService, NavigationService>();
+        services.AddSingleton<IDrillDownNavigator, DrillDownNavigator>();
+        services.AddTransient<ShellViewModel>();
+        services.AddTransient<LoginViewModel>();
+        services.AddTransient<DashboardViewModel>();
+        services.AddTransient<StatisticsViewModel>();
+        services.AddTransient<CompaniesViewModel>();
+        services.AddTransient<LedgersViewModel>();
+        services.AddTransient<StockItemsViewModel>();
+        services.AddTransient<VoucherBrowserViewModel>();
+        services.AddTransient<ReportBuilderViewModel>();
+        services.AddTransient<DashboardBuilderViewModel>();
+        services.AddTransient<UserManagementViewModel>();
+        services.AddTransient<SettingsViewModel>();
     }
 
     /// <summary>Waits for an async-void handler (such as ShellViewModel.CompleteLogin) to get somewhere.</summary>

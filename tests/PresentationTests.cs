@@ -1,10 +1,16 @@
 using System.Net;
 using System.Text;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using OtpNet;
 using Quartz;
+using TallyInsightPro.Application;
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Domain.Entities;
+using TallyInsightPro.Infrastructure;
+using TallyInsightPro.Infrastructure.Persistence;
+using TallyInsightPro.Integration.Sync;
 using TallyInsightPro.Presentation.Settings;
 using TallyInsightPro.Presentation.ViewModels.Dashboard;
 using TallyInsightPro.Presentation.ViewModels.DatabaseSetup;
@@ -77,6 +83,35 @@ public class PresentationTests
         Assert.Equal((true, true, true, true, true, true, false, false),
             (shell.CanViewCompanies, shell.CanViewLedgers, shell.CanViewStockItems, shell.CanViewVouchers,
              shell.CanViewReportBuilder, shell.CanViewDashboardBuilder, shell.CanManageUsers, shell.CanManageSettings));
+    }
+
+    [Fact]
+    public async Task A_two_factor_user_whose_password_was_reset_chooses_a_new_one_after_the_code_before_signing_in()
+    {
+        await using var host = await PresentationHost.CreateAsync(new AppSettings());
+        var userId = await host.AddUserAsync("clerk", "Temp#Pass1");
+        var secret = host.Get<ITotpService>().GenerateSecret();
+        var protectedSecret = host.Get<IProtectedSettingStore>().Protect(secret);
+        await using (var db = host.NewContext())
+            await db.Users.Where(u => u.UserId == userId).ExecuteUpdateAsync(u => u
+                .SetProperty(x => x.TwoFactorEnabled, true).SetProperty(x => x.TotpSecret, protectedSecret).SetProperty(x => x.MustChangePassword, true));
+        var login = host.Get<LoginViewModel>();
+        var succeeded = false;
+        login.LoginSucceeded += () => succeeded = true;
+
+        (login.Username, login.Password) = ("clerk", "Temp#Pass1");
+        await login.LoginCommand.ExecuteAsync(null);
+        login.TotpCode = new Totp(Base32Encoding.ToBytes(secret)).ComputeTotp();
+        await login.SubmitTotpCodeCommand.ExecuteAsync(null);
+
+        Assert.Equal((false, true, false), (login.RequiresTwoFactor, login.RequiresPasswordChange, succeeded));
+        Assert.Null(host.Get<ICurrentUserContext>().UserId);
+        (login.NewPassword, login.ConfirmNewPassword) = ("Chosen#Pass1", "Chosen#Pass1");
+        await login.ChangePasswordAndSignInCommand.ExecuteAsync(null);
+        Assert.True(succeeded);
+        Assert.Equal(userId, host.Get<ICurrentUserContext>().UserId);
+        await using (var db = host.NewContext())
+            Assert.False((await db.Users.SingleAsync(u => u.UserId == userId)).MustChangePassword);
     }
 
     [Fact]
@@ -194,5 +229,52 @@ public class PresentationTests
             Assert.False((await db.Users.SingleAsync(u => u.UserId == 1)).TwoFactorEnabled);
         await screen.LoadCommand.ExecuteAsync(null);
         Assert.False(screen.TwoFactorEnabled);
+    }
+}
+
+[Collection("Startup")]
+public class StartupTests
+{
+    private static IHost BuildHost(AppSettings settings) => Host.CreateDefaultBuilder().ConfigureServices(services =>
+    {
+        services.AddApplication();
+        services.AddInfrastructure(settings.SqlConnectionString);
+        PresentationHost.AddProgram(services, settings);
+    }).Build();
+
+    private static async Task MigrateAsync(IHost host)
+    {
+        using var scope = host.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.MigrateAsync();
+    }
+
+    [Fact]
+    public async Task Save_and_retry_after_a_failed_migration_migrates_starts_and_schedules_the_sync_on_the_next_host()
+    {
+        var settings = new AppSettings { ScheduledSyncIntervalMinutes = 30,
+            SqlConnectionString = $"Server=localhost;Port={StandIn.FreePort()};User ID=tip;Password=tip;Connection Timeout=3" };
+        // As App.OnStartup: each pass builds a host and migrates; only the host that passed is started.
+        using (var failed = BuildHost(settings))
+            await Assert.ThrowsAnyAsync<Exception>(() => MigrateAsync(failed));
+        settings.SqlConnectionString = $"{TestHost.ServerConnectionString};Database=tip_{Guid.NewGuid():N}";
+        using var host = BuildHost(settings);
+        try
+        {
+            await MigrateAsync(host);
+            await host.StartAsync();
+            await host.Services.GetRequiredService<SyncScheduler>().ScheduleAsync(settings.ScheduledSyncIntervalMinutes);
+
+            var quartz = await host.Services.GetRequiredService<ISchedulerFactory>().GetScheduler();
+            var triggerKey = (await quartz.GetTriggersOfJob(new JobKey("scheduled-sync", "sync"))).Single().Key;
+            // The scheduler runs: the trigger, set to start now, fires.
+            await PresentationHost.WaitUntilAsync(() => quartz.GetTrigger(triggerKey).Result!.GetPreviousFireTimeUtc() is not null);
+            Assert.IsType<LoginViewModel>(host.Services.GetRequiredService<ShellViewModel>().CurrentViewModel);
+            await host.StopAsync();
+        }
+        finally
+        {
+            using var scope = host.Services.CreateScope();
+            await scope.ServiceProvider.GetRequiredService<AppDbContext>().Database.EnsureDeletedAsync();
+        }
     }
 }

@@ -4,13 +4,16 @@ using TallyInsightPro.Analytics.Profitability;
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Domain.Entities;
 using TallyInsightPro.Domain.Enums;
+using TallyInsightPro.Integration.Sync;
 using TallyInsightPro.Presentation.Navigation;
 using TallyInsightPro.Presentation.Settings;
 using TallyInsightPro.Presentation.ViewModels.Companies;
 using TallyInsightPro.Presentation.ViewModels.Dashboard;
 using TallyInsightPro.Presentation.ViewModels.DashboardBuilder;
 using TallyInsightPro.Presentation.ViewModels.Ledgers;
+using TallyInsightPro.Presentation.ViewModels.Login;
 using TallyInsightPro.Presentation.ViewModels.ReportBuilder;
+using TallyInsightPro.Presentation.ViewModels.Shell;
 using TallyInsightPro.Presentation.ViewModels.Statistics;
 using TallyInsightPro.Presentation.ViewModels.StockItems;
 using TallyInsightPro.Presentation.ViewModels.UserManagement;
@@ -80,6 +83,44 @@ public class ScreenTests
         await viewerScreen.LoadCommand.ExecuteAsync(null);
         Assert.False(viewerScreen.SyncNowCommand.CanExecute(viewerScreen.Companies.Single()));
         Assert.False(viewerScreen.DiscoverFromTallyCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task Sync_now_after_a_scheduled_sync_of_a_changed_voucher_keeps_its_new_entries_and_sign_in_working()
+    {
+        using var tally = new StandIn();
+        XElement Sale(long alterId, decimal amount) => StandIn.Voucher("today-sale", alterId, "Sales", Today, ("Ravi Stores", -amount), ("Sales", amount));
+        tally.Edit(root => StandIn.Company(root, "Acme Traders").Add(Sale(1, 1200)));
+        await using var host = await PresentationHost.CreateAsync(new AppSettings { TallyPort = tally.Port });
+        await host.SeedAsync(new Company { Name = "Acme Traders", FinancialYearFrom = new DateOnly(2026, 4, 1), FinancialYearTo = new DateOnly(2027, 3, 31) });
+        await host.AddUserAsync("owner", "Owner#Pass1", roleId: 1);
+        var shell = host.Get<ShellViewModel>();
+        async Task SignInAsync()
+        {
+            var login = Assert.IsType<LoginViewModel>(shell.CurrentViewModel);
+            (login.Username, login.Password) = ("owner", "Owner#Pass1");
+            await login.LoginCommand.ExecuteAsync(null);
+            await PresentationHost.WaitUntilAsync(() => shell.CurrentViewModel is DashboardViewModel);
+        }
+        await SignInAsync();
+        shell.NavigateToCompaniesCommand.Execute(null);
+        var screen = Assert.IsType<CompaniesViewModel>(shell.CurrentViewModel);
+        await screen.LoadCommand.ExecuteAsync(null);
+        var row = screen.Companies.Single();
+        await screen.SyncNowCommand.ExecuteAsync(row);
+
+        tally.Edit(root => StandIn.Company(root, "Acme Traders").Elements("VOUCHER").Last().ReplaceWith(Sale(2, 1500)));
+        await host.Host.StartAsync();
+        await host.Get<SyncScheduler>().ScheduleAsync(60);
+        await PresentationHost.WaitUntilAsync(() => { using var db = host.NewContext(); return db.SyncHistories.Count(h => h.CompletedAt != null) == 2; });
+        await host.Host.StopAsync();
+        await screen.SyncNowCommand.ExecuteAsync(row);
+
+        Assert.True(row.LastSyncSucceeded, row.StatusText);
+        await using (var db = host.NewContext())
+            Assert.Equal([1500m, 1500m], await db.VoucherEntries.Where(e => e.Voucher.TallyGuid == "today-sale").Select(e => e.Amount).ToListAsync());
+        shell.LogoutCommand.Execute(null);
+        await SignInAsync();
     }
 
     [Fact]

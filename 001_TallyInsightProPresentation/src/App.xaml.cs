@@ -56,9 +56,6 @@ public partial class App : System.Windows.Application
         while (true)
         {
             _host = BuildHost(appSettings);
-            // The host is started before migrating, so Quartz and other hosted services are
-            // already running when MigrateAsync fails and must be stopped below.
-            await _host.StartAsync();
 
             Exception? connectionError = null;
             using (var scope = _host.Services.CreateScope())
@@ -81,9 +78,8 @@ public partial class App : System.Windows.Application
                 break;
             }
 
-            // The failed host is torn down before retrying because its services were registered
-            // with the old connection string and cannot be rebound.
-            await _host.StopAsync();
+            // The failed host (never started) is disposed before retrying because its services
+            // were registered with the old connection string and cannot be rebound.
             _host.Dispose();
             // Cleared so OnExit does not stop or dispose an already disposed host if the app shuts
             // down from the dialog.
@@ -106,7 +102,10 @@ public partial class App : System.Windows.Application
             AppSettingsLoader.Save(appSettings);
         }
 
-        // Runs after the loop, so the scheduler always belongs to the host that passed migration.
+        // Started only once its migration has passed: Quartz keeps the logger factory of a host
+        // that started it in a static, so a failed host that had started Quartz would hand the
+        // next host's start a disposed factory. The scheduler, too, belongs to the host that passed.
+        await _host.StartAsync();
         await ScheduleAutoSyncAsync(appSettings);
 
         var shellWindow = _host.Services.GetRequiredService<MainWindow>();

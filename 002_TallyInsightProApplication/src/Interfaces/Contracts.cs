@@ -83,7 +83,8 @@ public interface IAuthService
 
     /// <summary>
     /// Second leg of a two-step login for an account with TOTP turned on: the caller
-    /// supplies a code from their authenticator app to complete the login.
+    /// supplies a code from their authenticator app to complete the login, or, when the password
+    /// must be changed, to reach the change step first (RequiresPasswordChange).
     /// </summary>
     Task<AuthResult> CompleteTwoFactorLoginAsync(string username, string totpCode, CancellationToken ct = default);
 

@@ -212,10 +212,19 @@ public sealed class AuthService : IAuthService
 
         user.FailedLoginAttempts = 0;
         user.LockedOutUntil = null;
+        var roleName = user.Role?.Name ?? "Unknown";
+
+        // The MustChangePassword flag LoginAsync deferred: as there, no session is granted until
+        // the change flow (ChangePasswordAndCompleteLoginAsync) finishes.
+        if (user.MustChangePassword)
+        {
+            await _unitOfWork.SaveChangesAsync(ct);
+            return new AuthResult(true, user.UserId, user.Username, roleName, false, true, false);
+        }
+
         user.LastLoginAt = DateTime.UtcNow;
         await _unitOfWork.SaveChangesAsync(ct);
 
-        var roleName = user.Role?.Name ?? "Unknown";
         _currentUser.SetUser(user.UserId, user.Username, roleName);
 
         await _auditLogService.LogAsync(

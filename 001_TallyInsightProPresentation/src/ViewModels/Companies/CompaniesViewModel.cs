@@ -3,6 +3,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Domain.Entities;
 
@@ -33,17 +34,20 @@ public sealed partial class CompaniesViewModel : ObservableObject
     private readonly ISyncService _syncService;
     private readonly ICurrentUserContext _currentUser;
     private readonly IPermissionResolver _permissionResolver;
+    private readonly IServiceScopeFactory _scopeFactory;
 
     public CompaniesViewModel(
         IUnitOfWork unitOfWork,
         ISyncService syncService,
         ICurrentUserContext currentUser,
-        IPermissionResolver permissionResolver)
+        IPermissionResolver permissionResolver,
+        IServiceScopeFactory scopeFactory)
     {
         _unitOfWork = unitOfWork;
         _syncService = syncService;
         _currentUser = currentUser;
         _permissionResolver = permissionResolver;
+        _scopeFactory = scopeFactory;
     }
 
     /// <summary>
@@ -217,7 +221,11 @@ public sealed partial class CompaniesViewModel : ObservableObject
             var progress = new Progress<SyncProgress>(
                 p => row.StatusText = $"{p.Step}: {p.Processed}{(p.Total is { } t ? $"/{t}" : "")}");
 
-            var result = await _syncService.SyncCompanyAsync(row.CompanyId, true, progress);
+            // Each run gets a scope (and database context) of its own, as the scheduled job does,
+            // so it never meets entities an earlier run left tracked and its failure stays in it.
+            using var scope = _scopeFactory.CreateScope();
+            var result = await scope.ServiceProvider.GetRequiredService<ISyncService>()
+                .SyncCompanyAsync(row.CompanyId, true, progress);
 
             row.LastSyncSucceeded = result.Succeeded;
             // The time is taken locally after the call returns, in UTC, rather than from the

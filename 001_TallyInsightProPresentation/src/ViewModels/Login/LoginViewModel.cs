@@ -139,8 +139,7 @@ public sealed partial class LoginViewModel : ObservableObject
             }
 
             // Two-factor is checked before the password-change flag, so when both are set the TOTP
-            // step is shown first and SubmitTotpCodeAsync completes sign-in without visiting the
-            // change step.
+            // step is shown first and SubmitTotpCodeAsync then leads on to the change step.
             if (result.RequiresTwoFactor)
             {
                 RequiresTwoFactor = true;
@@ -231,6 +230,15 @@ public sealed partial class LoginViewModel : ObservableObject
                 ErrorMessage = result.FailureReason ?? "Could not verify authenticator code.";
                 // The rejected code is cleared so the next attempt starts from an empty box.
                 TotpCode = string.Empty;
+                return;
+            }
+
+            // A password that must be changed gets the change step after the code, as after a
+            // password; ChangePasswordAndSignInAsync then completes the sign-in.
+            if (result.RequiresPasswordChange)
+            {
+                RequiresTwoFactor = false;
+                RequiresPasswordChange = true;
                 return;
             }
 

@@ -39,6 +39,8 @@ public sealed partial class VoucherBrowserViewModel : ObservableObject, INavigat
 
     public string Title => "Voucher Browser";
     public bool HasPreviousPage => PageIndex > 0;
+    /// <summary>PageIndex counted from 1, as the view shows it.</summary>
+    public int PageNumber => PageIndex + 1;
     /// <summary>
     /// With PageIndex 1 and 250 matches, 200 &lt; 250, so a third page exists.
     /// </summary>
@@ -182,6 +184,7 @@ public sealed partial class VoucherBrowserViewModel : ObservableObject, INavigat
             OnPropertyChanged(nameof(HasPreviousPage));
             OnPropertyChanged(nameof(HasNextPage));
             OnPropertyChanged(nameof(TotalPages));
+            OnPropertyChanged(nameof(PageNumber));
             PreviousPageCommand.NotifyCanExecuteChanged();
             NextPageCommand.NotifyCanExecuteChanged();
         }
