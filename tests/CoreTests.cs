@@ -6,6 +6,7 @@ using TallyInsightPro.Application.CQRS.Queries;
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Domain.Entities;
 using TallyInsightPro.Domain.Enums;
+using TallyInsightPro.Infrastructure.Persistence;
 using Xunit;
 
 namespace TallyInsightPro.Tests;
@@ -63,8 +64,15 @@ public class CoreTests
         var locked = await auth.LoginAsync("clerk", "Right#Pass1");
         Assert.False(locked.Succeeded);
         Assert.True(locked.IsLockedOut);
+        Assert.True((await auth.ChangePasswordAndCompleteLoginAsync("clerk", "Right#Pass1", "Other#Pass1")).IsLockedOut);
+
+        // The change-and-sign-in path counts wrong current passwords as sign-in does.
+        await host.AddUserAsync("temp", "Right#Pass1");
+        for (var i = 0; i < 5; i++) Assert.False((await auth.ChangePasswordAndCompleteLoginAsync("temp", "wrong", "Other#Pass1")).Succeeded);
+        Assert.True((await auth.LoginAsync("temp", "Right#Pass1")).IsLockedOut);
 
         Assert.Equal("Account is disabled.", (await auth.LoginAsync("gone", "Right#Pass1")).FailureReason);
+        Assert.Equal("Account is disabled.", (await auth.ChangePasswordAndCompleteLoginAsync("gone", "Right#Pass1", "Other#Pass1")).FailureReason);
         Assert.Equal("Invalid username or password.", (await auth.LoginAsync("nobody", "Right#Pass1")).FailureReason);
     }
 
@@ -87,10 +95,21 @@ public class CoreTests
             Assert.NotEqual(setup.Secret, stored.TotpSecret);
         }
 
+        // Neither the code nor the change-and-sign-in path stands in for the other step.
+        Assert.False((await auth.CompleteTwoFactorLoginAsync("owner", totp.ComputeTotp())).Succeeded);
         var first = await auth.LoginAsync("owner", "Right#Pass1");
         Assert.True(first.RequiresTwoFactor);
+        Assert.False((await auth.ChangePasswordAndCompleteLoginAsync("owner", "Right#Pass1", "Other#Pass1")).Succeeded);
         Assert.Null(host.Get<ICurrentUserContext>().UserId);
         Assert.False((await auth.CompleteTwoFactorLoginAsync("owner", wrongCode)).Succeeded);
+        // Disabled between the two steps, through the context the service reads.
+        var context = host.Get<AppDbContext>();
+        var owner = await context.Users.SingleAsync(u => u.UserId == userId);
+        owner.IsActive = false;
+        await context.SaveChangesAsync();
+        Assert.Equal("Account is disabled.", (await auth.CompleteTwoFactorLoginAsync("owner", totp.ComputeTotp())).FailureReason);
+        owner.IsActive = true;
+        await context.SaveChangesAsync();
         Assert.True((await auth.CompleteTwoFactorLoginAsync("owner", totp.ComputeTotp())).Succeeded);
         Assert.Equal(userId, host.Get<ICurrentUserContext>().UserId);
 

@@ -25,6 +25,12 @@ public sealed class AuthService : IAuthService
     private readonly ITotpService _totpService;
     private readonly IProtectedSettingStore _protectedSettingStore;
 
+    // The account whose password step passed and whose authenticator code is awaited, and the
+    // two-factor account whose code passed and whose forced password change is awaited: each later
+    // step goes on only for the account that passed the step before it.
+    private int? _awaitingCodeUserId;
+    private int? _awaitingChangeUserId;
+
     public AuthService(
         IUnitOfWork unitOfWork,
         IPasswordHasher passwordHasher,
@@ -43,6 +49,9 @@ public sealed class AuthService : IAuthService
 
     public async Task<AuthResult> LoginAsync(string username, string password, CancellationToken ct = default)
     {
+        // Every sign-in starts over: a step passed in an earlier one counts no more.
+        _awaitingCodeUserId = _awaitingChangeUserId = null;
+
         var user = await _unitOfWork.Repository<User>()
             .Query(asNoTracking: false)
             .Include(u => u.Role)
@@ -89,6 +98,7 @@ public sealed class AuthService : IAuthService
         // 2FA completes.
         if (user.TwoFactorEnabled)
         {
+            _awaitingCodeUserId = user.UserId;
             return new AuthResult(
                 Succeeded: true,
                 UserId: user.UserId,
@@ -143,10 +153,39 @@ public sealed class AuthService : IAuthService
             return new AuthResult(false, null, null, null, false, false, false, "Invalid username or password.");
         }
 
+        // The same lockout, disabled-account and failed-attempt rules as LoginAsync, as this call
+        // signs in too.
+        if (user.LockedOutUntil is { } lockedUntil && lockedUntil > DateTime.UtcNow)
+        {
+            return new AuthResult(false, null, null, null, false, false, true,
+                $"Account locked until {lockedUntil:u}.");
+        }
+
+        if (!user.IsActive)
+        {
+            return new AuthResult(false, null, null, null, false, false, false, "Account is disabled.");
+        }
+
         if (!_passwordHasher.Verify(currentPassword, user.PasswordHash, user.PasswordSalt))
         {
+            user.FailedLoginAttempts++;
+            if (user.FailedLoginAttempts >= MaxFailedAttempts)
+            {
+                user.LockedOutUntil = DateTime.UtcNow.Add(LockoutDuration);
+                user.FailedLoginAttempts = 0;
+            }
+            await _unitOfWork.SaveChangesAsync(ct);
             return new AuthResult(false, null, null, null, false, false, false, "Current password is incorrect.");
         }
+
+        // A two-factor account reaches the change step only through CompleteTwoFactorLoginAsync.
+        if (user.TwoFactorEnabled && _awaitingChangeUserId != user.UserId)
+        {
+            return new AuthResult(false, null, null, null, true, false, false, "Enter the authenticator code first.");
+        }
+
+        _awaitingChangeUserId = null;
+        user.FailedLoginAttempts = 0;
 
         var (hash, newSalt) = _passwordHasher.HashPassword(newPassword);
         user.PasswordHash = hash;
@@ -183,7 +222,8 @@ public sealed class AuthService : IAuthService
             .Include(u => u.Role)
             .FirstOrDefaultAsync(u => u.Username == username, ct);
 
-        if (user is null || !user.TwoFactorEnabled || user.TotpSecret is null)
+        // Only the account whose password LoginAsync has just accepted may give its code.
+        if (user is null || !user.TwoFactorEnabled || user.TotpSecret is null || _awaitingCodeUserId != user.UserId)
         {
             return new AuthResult(false, null, null, null, false, false, false, "Invalid username or password.");
         }
@@ -192,6 +232,11 @@ public sealed class AuthService : IAuthService
         {
             return new AuthResult(false, null, null, null, false, false, true,
                 $"Account locked until {lockedUntil:u}.");
+        }
+
+        if (!user.IsActive)
+        {
+            return new AuthResult(false, null, null, null, false, false, false, "Account is disabled.");
         }
 
         var secret = _protectedSettingStore.Unprotect(user.TotpSecret);
@@ -212,12 +257,14 @@ public sealed class AuthService : IAuthService
 
         user.FailedLoginAttempts = 0;
         user.LockedOutUntil = null;
+        _awaitingCodeUserId = null;
         var roleName = user.Role?.Name ?? "Unknown";
 
         // The MustChangePassword flag LoginAsync deferred: as there, no session is granted until
         // the change flow (ChangePasswordAndCompleteLoginAsync) finishes.
         if (user.MustChangePassword)
         {
+            _awaitingChangeUserId = user.UserId;
             await _unitOfWork.SaveChangesAsync(ct);
             return new AuthResult(true, user.UserId, user.Username, roleName, false, true, false);
         }
