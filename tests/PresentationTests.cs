@@ -7,10 +7,12 @@ using OtpNet;
 using Quartz;
 using TallyInsightPro.Application;
 using TallyInsightPro.Application.Interfaces;
+using TallyInsightPro.Application.Services;
 using TallyInsightPro.Domain.Entities;
 using TallyInsightPro.Infrastructure;
 using TallyInsightPro.Infrastructure.Persistence;
 using TallyInsightPro.Integration.Sync;
+using TallyInsightPro.Presentation.Navigation;
 using TallyInsightPro.Presentation.Settings;
 using TallyInsightPro.Presentation.ViewModels.Dashboard;
 using TallyInsightPro.Presentation.ViewModels.DatabaseSetup;
@@ -83,6 +85,25 @@ public class PresentationTests
         Assert.Equal((true, true, true, true, true, true, false, false),
             (shell.CanViewCompanies, shell.CanViewLedgers, shell.CanViewStockItems, shell.CanViewVouchers,
              shell.CanViewReportBuilder, shell.CanViewDashboardBuilder, shell.CanManageUsers, shell.CanManageSettings));
+    }
+
+    [Fact]
+    public async Task Permissions_that_cannot_be_read_at_sign_in_sign_the_user_out_again_with_the_reason()
+    {
+        await using var host = await PresentationHost.CreateAsync(new AppSettings());
+        await host.AddUserAsync("viewer", "Viewer#Pass1");
+        var unreachable = new DbContextOptionsBuilder<AppDbContext>()
+            .UseMySql($"Server=localhost;Port={StandIn.FreePort()};User ID=tip;Password=tip", ServerVersion.Parse("10.11-mariadb")).Options;
+        var shell = new ShellViewModel(host.Get<INavigationService>(), new PermissionResolver(new UnitOfWork(new AppDbContext(unreachable))), host.Get<ICurrentUserContext>());
+        var login = Assert.IsType<LoginViewModel>(shell.CurrentViewModel);
+
+        (login.Username, login.Password) = ("viewer", "Viewer#Pass1");
+        await login.LoginCommand.ExecuteAsync(null);
+
+        await PresentationHost.WaitUntilAsync(() => shell.CurrentViewModel is LoginViewModel { ErrorMessage: not null });
+        Assert.StartsWith("Could not sign in:", ((LoginViewModel)shell.CurrentViewModel!).ErrorMessage);
+        Assert.False(shell.IsLoggedIn);
+        Assert.Null(host.Get<ICurrentUserContext>().UserId);
     }
 
     [Fact]

@@ -262,6 +262,11 @@ public class ScreenTests
         await browser.NextPageCommand.ExecuteAsync(null);
         Assert.Equal(5, browser.Vouchers.Count);
         Assert.False(browser.NextPageCommand.CanExecute(null));
+        // The type picked in the dropdown matches exactly, not as part of another type's name.
+        await books.AddVoucherAsync("Sales Order", 0, 100);
+        browser.SelectedVoucherTypeName = "Sales";
+        await browser.ApplyFiltersCommand.ExecuteAsync(null);
+        Assert.Equal(84, browser.TotalCount);
 
         (browser.SelectedVoucherTypeName, browser.LedgerNameFilter, browser.MinAmount, browser.MaxAmount) = ("Receipt", "Ravi Stores", 110, 150);
         await browser.ApplyFiltersCommand.ExecuteAsync(null);

@@ -172,9 +172,21 @@ public sealed partial class ShellViewModel : ObservableObject
         IsLoggedIn = true;
         // A missing user id yields an empty set, so every gated entry stays disabled while
         // IsLoggedIn is still true.
-        _permissions = _currentUser.UserId is int userId
-            ? await _permissionResolver.GetEffectivePermissionsAsync(userId)
-            : new HashSet<string>();
+        try
+        {
+            _permissions = _currentUser.UserId is int userId
+                ? await _permissionResolver.GetEffectivePermissionsAsync(userId)
+                : new HashSet<string>();
+        }
+        catch (Exception ex)
+        {
+            // Without its permissions the session is signed out again, and the sign-in screen says
+            // why, rather than the error escaping this async void handler.
+            Logout();
+            if (CurrentViewModel is LoginViewModel login)
+                login.ErrorMessage = $"Could not sign in: {ex.Message}";
+            return;
+        }
         // Permission keys are exact, case-sensitive strings as the resolver returns them; a key
         // spelled differently leaves its entry disabled.
         CanViewCompanies = _permissions.Contains("Companies.View");

@@ -272,6 +272,7 @@ public sealed partial class UserManagementViewModel : ObservableObject
             ErrorMessage = $"Password must be at least {MinPasswordLength} characters.";
             return;
         }
+        ErrorMessage = null;
 
         var user = await _unitOfWork.Repository<User>().Query(asNoTracking: false)
             .FirstOrDefaultAsync(u => u.UserId == row.UserId);

@@ -122,9 +122,7 @@ public sealed partial class VoucherBrowserViewModel : ObservableObject, INavigat
 
             if (!string.IsNullOrWhiteSpace(SelectedVoucherTypeName))
             {
-                query = SelectedVoucherTypeName.Equals("Sales", StringComparison.OrdinalIgnoreCase)
-                    ? query.Where(v => EF.Functions.Like(v.VoucherType.Name, "%sales%"))
-                    : query.Where(v => v.VoucherType.Name == SelectedVoucherTypeName);
+                query = query.Where(v => v.VoucherType.Name == SelectedVoucherTypeName);
             }
 
             if (!string.IsNullOrWhiteSpace(LedgerNameFilter))
