@@ -89,7 +89,7 @@ public class IntegrationTests
 
         Assert.Equal(["Acme Traders", "Bharat Hardware"], companies.Select(c => c.Name));
         Assert.Equal(Guid.Parse("6f1c2a9e-1b7d-4c55-9a0e-3d2f8b6a1c01"), companies[0].TallyGuid);
-        Assert.Equal(new DateOnly(2026, 4, 1), companies[0].FinancialYearFrom);
+        Assert.Equal((new DateOnly(2026, 4, 1), new DateOnly(2027, 3, 31)), (companies[0].FinancialYearFrom, companies[0].FinancialYearTo));
     }
 
     [Fact]

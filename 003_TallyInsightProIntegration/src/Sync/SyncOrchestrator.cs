@@ -115,7 +115,8 @@ public sealed class SyncOrchestrator : ISyncService
                 company.Name,
                 fromDate,
                 toDate,
-                new Progress<(int processed, int? total)>(p => progress?.Report(new SyncProgress("Vouchers", p.processed, p.total))),
+                new Progress<(int processed, int? total)>(p => progress?.Report(new SyncProgress("Vouchers",
+                    groupCount + ledgerCount + stockItemCount + p.processed, groupCount + ledgerCount + stockItemCount + p.total))),
                 ct);
 
             int totalRecords = groupCount + ledgerCount + stockItemCount + voucherResult.Processed;
@@ -132,8 +133,9 @@ public sealed class SyncOrchestrator : ISyncService
         catch (Exception ex)
         {
             // A failed run is closed with zero records and the exception message, so the cursor
-            // query never picks it up because its error message is set.
-            await _historyLogger.CompleteAsync(historyEntry, 0, ex.Message, ct);
+            // query never picks it up because its error message is set. It is closed without the
+            // run's token, which a cancelled run has already cancelled.
+            await _historyLogger.CompleteAsync(historyEntry, 0, ex.Message, CancellationToken.None);
             return new SyncRunResult(false, 0, ex.Message, DateTime.UtcNow - started);
         }
     }

@@ -29,7 +29,8 @@ public static class TallyResponseParser
 
     /// <summary>
     /// A missing or malformed GUID becomes Guid.Empty and an unparseable date becomes default, so
-    /// several companies can share those values.
+    /// several companies can share those values. The financial year ends the day before the same
+    /// date a year after STARTINGFROM (BOOKSFROM is when the books begin, not the year's end).
     /// </summary>
     public static IEnumerable<TallyCompanyDto> ParseCompanies(Stream xmlStream) =>
         ParseElements(xmlStream, "COMPANY", element => new TallyCompanyDto
@@ -37,7 +38,9 @@ public static class TallyResponseParser
             Guid = Guid.TryParse((string?)element.Element("GUID"), out var g) ? g : Guid.Empty,
             Name = (string?)element.Element("NAME") ?? string.Empty,
             FinancialYearFrom = ParseTallyDate((string?)element.Element("STARTINGFROM")),
-            FinancialYearTo = ParseTallyDate((string?)element.Element("BOOKSFROM"))
+            FinancialYearTo = ParseTallyDate((string?)element.Element("STARTINGFROM")) is var start && start != default
+                ? start.AddYears(1).AddDays(-1)
+                : default
         });
 
     /// <summary>

@@ -16,7 +16,7 @@ public sealed class TallyCompanyDto
     public string Name { get; set; } = string.Empty;
     public DateOnly FinancialYearFrom { get; set; }
     /// <summary>
-    /// Filled from BOOKSFROM, while FinancialYearFrom comes from STARTINGFROM.
+    /// The day before FinancialYearFrom (STARTINGFROM) comes round a year later.
     /// </summary>
     public DateOnly FinancialYearTo { get; set; }
 }
