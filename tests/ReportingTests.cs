@@ -201,5 +201,7 @@ public class ReportingTests
         Assert.Throws<FormulaSyntaxException>(() => engine.Validate("a + (b", new HashSet<string> { "a", "b" }));
         Assert.Throws<FormulaSyntaxException>(() => engine.Evaluate("a $ b", values));
         Assert.Equal(["x", "y"], engine.DetectCircularReferences(new Dictionary<string, string> { ["x"] = "y + 1", ["y"] = "x * 2", ["z"] = "a" }));
+        // Names that only reference a cycle are not in it.
+        Assert.Equal(["x", "y"], engine.DetectCircularReferences(new Dictionary<string, string> { ["w"] = "x + 1", ["x"] = "y + 1", ["y"] = "x * 2", ["v"] = "w" }));
     }
 }

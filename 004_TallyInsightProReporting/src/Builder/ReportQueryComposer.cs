@@ -41,15 +41,15 @@ public sealed class ReportQueryComposer
         }
 
         // Names a formula may reference: each selected field's alias, or its column when there is
-        // no alias, plus every calculated field name.
+        // no alias, plus the calculated fields before it, as ApplyCalculatedFields evaluates them.
         HashSet<string> baseColumns = definition.SelectedFields
             .Select(f => f.Alias ?? f.Column)
-            .Concat(definition.CalculatedFields.Select(c => c.Name))
             .ToHashSet();
 
         foreach (ReportCalculatedField calc in definition.CalculatedFields)
         {
             _formulaEngine.Validate(calc.Expression, baseColumns);
+            baseColumns.Add(calc.Name);
         }
     }
 
@@ -77,6 +77,7 @@ public sealed class ReportQueryComposer
         var referencedTables = definition.SelectedFields.Select(f => f.Table)
             .Concat(definition.Filters.Select(f => f.Table))
             .Concat(definition.Sorts.Select(s => s.Table))
+            .Concat(definition.GroupByFields.Select(g => g.Split('.', 2)[0]))
             .Where(t => t != "VoucherEntries")
             .Distinct();
 

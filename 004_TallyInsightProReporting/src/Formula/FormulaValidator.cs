@@ -42,18 +42,21 @@ public static class FormulaValidator
 
         foreach (var name in namedExpressions.Keys)
         {
-            // "visited" is shared across roots, so each name is fully explored at most once.
-            if (!visited.Contains(name) && HasCycle(name, graph, visiting, visited))
+            // Each name is searched afresh, and is in a cycle only when its own search leads back
+            // to it: a name that merely references a cycle is not.
+            visiting.Clear();
+            visited.Clear();
+            if (HasCycle(name, name, graph, visiting, visited))
                 cyclic.Add(name);
         }
         return cyclic;
     }
 
-    private static bool HasCycle(string name, Dictionary<string, IReadOnlySet<string>> graph, HashSet<string> visiting, HashSet<string> visited)
+    private static bool HasCycle(string name, string root, Dictionary<string, IReadOnlySet<string>> graph, HashSet<string> visiting, HashSet<string> visited)
     {
         // Check order matters: a name on the current path must be reported before the visited
-        // check could return false.
-        if (visiting.Contains(name)) return true;
+        // check could return false. Only a back edge to the root puts the root in a cycle.
+        if (visiting.Contains(name)) return name == root;
         if (visited.Contains(name)) return false;
 
         visiting.Add(name);
@@ -61,7 +64,7 @@ public static class FormulaValidator
         // expressions.
         foreach (var dep in graph[name])
         {
-            if (HasCycle(dep, graph, visiting, visited))
+            if (HasCycle(dep, root, graph, visiting, visited))
                 return true;
         }
         visiting.Remove(name);
