@@ -78,6 +78,8 @@ public class AnalyticsTests
         var books = await CreateAsync(host);
         await books.AddVoucherAsync("Sales", 1, 1050, books.Line("Ravi Stores", 1050, true), books.Line("Sales", 1000, false), books.Line("Output GST", 50, false));
         await books.AddVoucherAsync("Purchase", 5, 600, books.Line("Purchase", 600, true), books.Line("Kiran Traders", 600, false));
+        // A sales return: a debit on the income ledger takes income down.
+        await books.AddVoucherAsync("Credit Note", 2, 200, books.Line("Sales", 200, true), books.Line("Ravi Stores", 200, false));
         await books.AddVoucherAsync("Sales", 45, 300, books.Line("Ravi Stores", 300, true));
         await books.AddVoucherAsync("Sales", 75, 800, books.Line("Metro Mart", 800, true));
         await books.AddVoucherAsync("Sales", 120, 500, books.Line("Metro Mart", 500, true));
@@ -85,10 +87,10 @@ public class AnalyticsTests
         var id = books.Company.CompanyId;
 
         Assert.Equal(new ProfitabilityResult(1050, 0, 1000, 0, 1050, 1000), await profitability.GetProfitabilityAsync(id, Today.AddDays(-1), Today));
-        Assert.Equal(new ProfitabilityResult(1050, 600, 1000, 600, 450, 400), await profitability.GetProfitabilityAsync(id, Today.AddDays(-30), Today));
+        Assert.Equal(new ProfitabilityResult(1050, 600, 800, 600, 450, 200), await profitability.GetProfitabilityAsync(id, Today.AddDays(-30), Today));
         var ageing = (await profitability.GetOutstandingAgeingAsync(id)).OrderBy(r => r.LedgerName).ToList();
         Assert.Equal(
-            [new("Kiran Traders", -600, 0, 0, 0), new("Metro Mart", 0, 0, 800, 500), new("Output GST", -50, 0, 0, 0), new AgeingRow("Ravi Stores", 1050, 300, 0, 0)],
+            [new("Kiran Traders", -600, 0, 0, 0), new("Metro Mart", 0, 0, 800, 500), new("Output GST", -50, 0, 0, 0), new AgeingRow("Ravi Stores", 850, 300, 0, 0)],
             ageing);
     }
 
