@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -15,7 +14,7 @@ using TallyInsightPro.Presentation.Navigation;
 namespace TallyInsightPro.Presentation.ViewModels.Dashboard;
 
 /// <summary>
-/// DASH-001 @ UX V2.1: the dashboard that actually uses real, expensive data —
+/// The dashboard that actually uses real, expensive data —
 /// selectable period, today's sales, monthly sales, net profit, sales trend
 /// (chart), CFO / AI Insights, and a Drill-Down item that jumps to Voucher
 /// Register, all via <see cref="IDrillDownNavigator"/>.
@@ -35,7 +34,6 @@ public sealed partial class DashboardViewModel : ObservableObject
     private readonly IDrillDownNavigator _drillDownNavigator;
 
     private DateOnly _today;
-    private DateOnly _monthStart;
     private DateOnly _currentRangeStart;
     private DateOnly _currentRangeEnd;
 
@@ -210,7 +208,6 @@ public sealed partial class DashboardViewModel : ObservableObject
             // The date is captured once per load. Every widget and drill-down then uses the same
             // "today", even if the load runs past midnight.
             _today = DateOnly.FromDateTime(DateTime.Today);
-            _monthStart = new DateOnly(_today.Year, _today.Month, 1);
             (_currentRangeStart, _currentRangeEnd) = SelectedPeriod == "Custom Range"
                 ? (CustomFromDate, CustomToDate)
                 : ResolveDateRange(SelectedPeriod, _today);

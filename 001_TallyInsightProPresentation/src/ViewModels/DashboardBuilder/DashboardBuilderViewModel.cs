@@ -22,16 +22,16 @@ public sealed partial class DashboardBuilderViewModel : ObservableObject
 {
     private readonly IUnitOfWork _unitOfWork;
     private readonly ICurrentUserContext _currentUser;
-    private readonly TallyInsightPro.Analytics.Sales.SalesAnalysisService _salesAnalysis;
-    private readonly TallyInsightPro.Analytics.Profitability.ProfitabilityAnalysisService _profitabilityAnalysis;
+    private readonly SalesAnalysisService _salesAnalysis;
+    private readonly ProfitabilityAnalysisService _profitabilityAnalysis;
     private readonly IGstService _gstService;
     private int? _dashboardId;
 
     public DashboardBuilderViewModel(
         IUnitOfWork unitOfWork,
         ICurrentUserContext currentUser,
-        TallyInsightPro.Analytics.Sales.SalesAnalysisService salesAnalysis,
-        TallyInsightPro.Analytics.Profitability.ProfitabilityAnalysisService profitabilityAnalysis,
+        SalesAnalysisService salesAnalysis,
+        ProfitabilityAnalysisService profitabilityAnalysis,
         IGstService gstService)
     {
         _unitOfWork = unitOfWork;
@@ -44,7 +44,7 @@ public sealed partial class DashboardBuilderViewModel : ObservableObject
     public string Title => "Dashboard Builder";
 
     public ObservableCollection<WidgetItemViewModel> Widgets { get; } = [];
-    public WidgetKind[] AvailableWidgetKinds { get; } = (WidgetKind[])Enum.GetValues(typeof(WidgetKind));
+    public WidgetKind[] AvailableWidgetKinds { get; } = Enum.GetValues<WidgetKind>();
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(NewWidgetNeedsTopN))]
