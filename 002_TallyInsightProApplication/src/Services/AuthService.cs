@@ -73,8 +73,7 @@ public sealed class AuthService : IAuthService
             return new AuthResult(false, null, null, null, false, false, false, "Account is disabled.");
         }
 
-        var verified = _passwordHasher.Verify(password, user.PasswordHash, user.PasswordSalt);
-        if (!verified)
+        if (!_passwordHasher.Verify(password, user.PasswordHash, user.PasswordSalt))
         {
             user.FailedLoginAttempts++;
             if (user.FailedLoginAttempts >= MaxFailedAttempts)
@@ -93,7 +92,7 @@ public sealed class AuthService : IAuthService
         var roleName = user.Role?.Name ?? "Unknown";
 
         // 2FA challenge takes precedence: even if the admin has flagged a
-        // mandatory password change, the supervisor must still verify the
+        // mandatory password change, the user must still verify the
         // TOTP code first. The MustChangePassword flag is acted on after
         // 2FA completes.
         if (user.TwoFactorEnabled)

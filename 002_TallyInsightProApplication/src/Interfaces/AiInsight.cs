@@ -1,5 +1,3 @@
-using TallyInsightPro.Domain.Entities;
-
 namespace TallyInsightPro.Application.Interfaces;
 
 /// <summary>
