@@ -24,7 +24,7 @@ public sealed class TallyToDomainMapper
         };
     }
 
-    public Domain.Entities.Ledger MapLedger(TallyLedgerDto dto, int companyId, IReadOnlyDictionary<string, int> groupIdsByName)
+    public Ledger MapLedger(TallyLedgerDto dto, int companyId, IReadOnlyDictionary<string, int> groupIdsByName)
     {
         // Unlike groups, a ledger cannot exist without its group, so an unknown group name aborts
         // this ledger.
@@ -33,7 +33,7 @@ public sealed class TallyToDomainMapper
             throw new TallyMappingException($"Ledger '{dto.Name}' references unknown group '{dto.ParentGroupName}'. Sync groups before ledgers.");
         }
 
-        return new Domain.Entities.Ledger
+        return new Ledger
         {
             CompanyId = companyId,
             TallyGuid = dto.Guid,

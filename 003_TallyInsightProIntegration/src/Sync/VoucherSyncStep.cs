@@ -1,9 +1,9 @@
 using Microsoft.EntityFrameworkCore;
-
 using TallyInsightPro.Application.Interfaces;
 using TallyInsightPro.Domain.Entities;
 using TallyInsightPro.Integration.Mapping;
 using TallyInsightPro.Integration.TallyXml;
+using TallyInsightPro.Integration.TallyXml.Dtos;
 
 namespace TallyInsightPro.Integration.Sync;
 
@@ -36,7 +36,7 @@ public sealed class VoucherSyncStep
         await using Stream stream = await _tallyClient.PostRequestAsync(request, ct);
         // Materialized so the list can be read several times (type and godown names, the loop, and
         // the total for progress).
-        List<Integration.TallyXml.Dtos.TallyVoucherDto> dtos = TallyResponseParser.ParseVouchers(stream).ToList();
+        List<TallyVoucherDto> dtos = TallyResponseParser.ParseVouchers(stream).ToList();
 
         Dictionary<string, int> voucherTypeIdsByName = await GetOrCreateVoucherTypesAsync(companyId,
             dtos.Select(d => d.VoucherTypeName), ct);
@@ -70,7 +70,7 @@ public sealed class VoucherSyncStep
 
         int processed = 0;
         var skipReasons = new List<string>();
-        foreach (Integration.TallyXml.Dtos.TallyVoucherDto dto in dtos)
+        foreach (TallyVoucherDto dto in dtos)
         {
             try
             {
