@@ -1,3 +1,4 @@
+using System.Data;
 using System.Text;
 using System.Text.Json;
 using TallyInsightPro.Application.Interfaces;
@@ -207,18 +208,18 @@ public sealed class ReportQueryComposer
     {
         (string sql, List<(string Name, object Value)> parameters) = BuildSql(definition);
 
-        using System.Data.IDbConnection connection = _connectionFactory.CreateOpenConnection();
-        using System.Data.IDbCommand command = connection.CreateCommand();
+        using IDbConnection connection = _connectionFactory.CreateOpenConnection();
+        using IDbCommand command = connection.CreateCommand();
         command.CommandText = sql;
         foreach ((string name, object value) in parameters)
         {
-            System.Data.IDbDataParameter dbParam = command.CreateParameter();
+            IDbDataParameter dbParam = command.CreateParameter();
             dbParam.ParameterName = name;
             dbParam.Value = value;
             command.Parameters.Add(dbParam);
         }
 
-        using System.Data.IDataReader reader = command.ExecuteReader();
+        using IDataReader reader = command.ExecuteReader();
         var columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToList();
         var rows = new List<IReadOnlyList<object?>>();
         while (reader.Read())

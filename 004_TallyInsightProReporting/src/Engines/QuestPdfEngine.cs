@@ -95,7 +95,7 @@ public sealed class QuestPdfEngine : IReportEngine
         DateTime d => d.ToString("dd-MMM-yyyy"),
         DateOnly d => d.ToString("dd-MMM-yyyy"),
         decimal m => m.ToString("N2"),
-        double lnum => lnum.ToString("N2"),
+        double number => number.ToString("N2"),
         _ => value.ToString() ?? string.Empty
     };
 }
