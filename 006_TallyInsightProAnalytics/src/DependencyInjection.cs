@@ -1,6 +1,7 @@
 namespace TallyInsightPro.Analytics;
 
 using Microsoft.Extensions.DependencyInjection;
+using TallyInsightPro.Analytics.AiInsights;
 using TallyInsightPro.Analytics.Sales;
 using TallyInsightPro.Analytics.Purchase;
 using TallyInsightPro.Analytics.Inventory;
@@ -27,7 +28,7 @@ public static class DependencyInjection
         services.AddScoped<StatisticsService>();
         // Only the AI insight service is bound to an interface; the other services are resolved by
         // their concrete type.
-        services.AddScoped<IAiInsightService, TallyInsightPro.Analytics.AiInsights.AiInsightService>();
+        services.AddScoped<IAiInsightService, AiInsightService>();
         return services;
     }
 }

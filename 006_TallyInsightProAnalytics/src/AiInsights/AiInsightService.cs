@@ -1,3 +1,4 @@
+using System.Text.Json;
 using TallyInsightPro.Analytics.Inventory;
 using TallyInsightPro.Analytics.Profitability;
 using TallyInsightPro.Analytics.Sales;
@@ -65,7 +66,7 @@ public sealed class AiInsightService : IAiInsightService
             Category: "Top Selling Products",
             Title: $"{t.ProductName} is your top seller",
             Explanation: $"{t.ProductName} generated {t.TotalAmount:N0} in sales over the last 30 days ({t.TotalQuantity:N0} units).",
-            DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { StockItemName = t.ProductName, From = from, To = today }),
+            DrillDownFilterJson: JsonSerializer.Serialize(new { StockItemName = t.ProductName, From = from, To = today }),
             Severity: InsightSeverity.Info));
     }
 
@@ -92,9 +93,9 @@ public sealed class AiInsightService : IAiInsightService
         {
             insights.Add(new AiInsight(
                 Category: "Declining Sales",
-                Title: $"Sales dropped compared to the previous month",
+                Title: "Sales dropped compared to the previous month",
                 Explanation: $"Sales are down {Math.Abs(changePercent):N1}% over the last 30 days ({currentTotal:N0}) versus the prior 30 days ({priorTotal:N0}).",
-                DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { From = today.AddDays(-30), To = today }),
+                DrillDownFilterJson: JsonSerializer.Serialize(new { From = today.AddDays(-30), To = today }),
                 Severity: InsightSeverity.Warning));
         }
     }
@@ -115,7 +116,7 @@ public sealed class AiInsightService : IAiInsightService
                 Category: "High Outstanding Customers",
                 Title: $"{row.LedgerName} has dues older than {HighOutstandingAgeDays} days",
                 Explanation: $"{row.LedgerName} has {row.Bucket90Plus:N0} outstanding for more than {HighOutstandingAgeDays} days.",
-                DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { ledgerName = row.LedgerName }),
+                DrillDownFilterJson: JsonSerializer.Serialize(new { ledgerName = row.LedgerName }),
                 Severity: InsightSeverity.Critical));
         }
     }
@@ -131,7 +132,7 @@ public sealed class AiInsightService : IAiInsightService
             Category: "Dead Stock Alerts",
             Title: $"{deadStock.Count} item(s) with no movement in {DeadStockWindowDays}+ days",
             Explanation: $"{deadStock.Count} stock item(s) have had zero movement for at least {DeadStockWindowDays} days. Review for write-off or clearance pricing.",
-            DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { ageDays = DeadStockWindowDays }),
+            DrillDownFilterJson: JsonSerializer.Serialize(new { ageDays = DeadStockWindowDays }),
             Severity: InsightSeverity.Warning));
     }
 
@@ -154,7 +155,7 @@ public sealed class AiInsightService : IAiInsightService
             Category: "Profitability Trends",
             Title: $"Net profit is {trend} {Math.Abs(changePercent):N1}% month-over-month",
             Explanation: $"Net profit for the last 30 days is {current.NetProfit:N0}, versus {prior.NetProfit:N0} for the prior 30 days.",
-            DrillDownFilterJson: System.Text.Json.JsonSerializer.Serialize(new { From = today.AddDays(-30), To = today }),
+            DrillDownFilterJson: JsonSerializer.Serialize(new { From = today.AddDays(-30), To = today }),
             Severity: changePercent < 0 ? InsightSeverity.Warning : InsightSeverity.Info));
     }
 }

@@ -24,13 +24,13 @@ public sealed class ProfitabilityAnalysisService
 
         // Matches on voucher-type name with wildcards; a type whose name holds both words is
         // summed into both sales and purchases.
-        async Task<decimal> VType(string pattern) =>
+        async Task<decimal> SumByVoucherType(string pattern) =>
             await vouchers.Where(v => EF.Functions.Like(v.VoucherType.Name, pattern))
                           .SumAsync(v => v.TotalAmount, ct);
 
         // Signed by the nature's own side: credits less debits for income, debits less credits
         // for expense.
-        async Task<decimal> ByNature(TallyInsightPro.Domain.Enums.AccountNature nature, bool debitSide)
+        async Task<decimal> ByNature(AccountNature nature, bool debitSide)
         {
             return await _unitOfWork.Repository<VoucherEntry>().Query(asNoTracking: true)
                 .Where(e => e.LedgerId != null
@@ -41,10 +41,10 @@ public sealed class ProfitabilityAnalysisService
                 .SumAsync(e => e.IsDebit == debitSide ? e.Amount : -e.Amount, ct);
         }
 
-        var sales   = await VType("%sales%");
-        var cogs    = await VType("%purchase%");
-        var income  = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Income, debitSide: false);
-        var expense = await ByNature(TallyInsightPro.Domain.Enums.AccountNature.Expense, debitSide: true);
+        var sales   = await SumByVoucherType("%sales%");
+        var cogs    = await SumByVoucherType("%purchase%");
+        var income  = await ByNature(AccountNature.Income, debitSide: false);
+        var expense = await ByNature(AccountNature.Expense, debitSide: true);
 
         var gross = sales - cogs;
         // Sales and purchases post to Income- and Expense-nature ledgers, so net comes from those
@@ -66,16 +66,16 @@ public sealed class ProfitabilityAnalysisService
         var rows = await _unitOfWork.Repository<VoucherEntry>().Query(asNoTracking: true)
             .Where(e => e.LedgerId != null
                      && e.Voucher.CompanyId == companyId
-                     && (e.Ledger.Group.Nature == TallyInsightPro.Domain.Enums.AccountNature.Asset
-                         || e.Ledger.Group.Nature == TallyInsightPro.Domain.Enums.AccountNature.Liability))
+                     && (e.Ledger.Group.Nature == AccountNature.Asset
+                         || e.Ledger.Group.Nature == AccountNature.Liability))
             .Select(e => new { e.Ledger.Name, e.Voucher.VoucherDate, e.Amount, e.IsDebit })
             .ToListAsync(ct);
 
-        var grouped = rows
+        return rows
             .GroupBy(e => e.Name)
             .Select(g =>
             {
-                decimal b0 = 0, b1 = 0, b2 = 0, b3 = 0;
+                decimal bucket0To30 = 0, bucket31To60 = 0, bucket61To90 = 0, bucket90Plus = 0;
                 foreach (var e in g)
                 {
                     // Age in whole days from today's local date; a voucher dated in the future
@@ -84,16 +84,14 @@ public sealed class ProfitabilityAnalysisService
                     // Debits count positive and credits negative, so receivables come out positive
                     // and payables negative in every bucket.
                     var signed = e.IsDebit ? e.Amount : -e.Amount;
-                    if (days <= 30)      b0 += signed;
-                    else if (days <= 60) b1 += signed;
-                    else if (days <= 90) b2 += signed;
-                    else                 b3 += signed;
+                    if (days <= 30)      bucket0To30 += signed;
+                    else if (days <= 60) bucket31To60 += signed;
+                    else if (days <= 90) bucket61To90 += signed;
+                    else                 bucket90Plus += signed;
                 }
-                return new AgeingRow(g.Key, b0, b1, b2, b3);
+                return new AgeingRow(g.Key, bucket0To30, bucket31To60, bucket61To90, bucket90Plus);
             })
             .Where(r => r.Bucket0To30 + r.Bucket31To60 + r.Bucket61To90 + r.Bucket90Plus != 0)
             .ToList();
-
-        return grouped;
     }
 }

@@ -1,7 +1,3 @@
-using TallyInsightPro.Application.Interfaces;
-using TallyInsightPro.Domain.Entities;
-using Microsoft.EntityFrameworkCore;
-
 namespace TallyInsightPro.Analytics.Purchase;
 
 /// <summary>
